@@ -123,7 +123,7 @@ sealed class DashboardWindow : Form
             // In full screen the window covers the whole chosen screen. Otherwise it is centred in
             // the working area: a 1160-wide window on a 1920-wide area starts at Left + 380.
             if (isFullscreen) Bounds = Screen.AllScreens[monitors.SelectedIndex].Bounds;
-            else Location = new Point(area.Left + (area.Width - Width) / 2, area.Top + (area.Height - Height) / 2);
+            else Location = new System.Drawing.Point(area.Left + (area.Width - Width) / 2, area.Top + (area.Height - Height) / 2);
         };
         UpdateHudButtons();
         Shown += (_, _) => { if (!isFullscreen) ToggleFullscreen(); };

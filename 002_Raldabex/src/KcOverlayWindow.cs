@@ -20,7 +20,7 @@ internal sealed class KcOverlayWindow : Form
     private AcFrame? frame;
     private DateTimeOffset lastFrame;
     private string offline = "En attente de session Assetto Corsa";
-    private Point dragOrigin;
+    private System.Drawing.Point dragOrigin;
     private RectangleF original;
     private string dragKey = "";
     private bool edit;

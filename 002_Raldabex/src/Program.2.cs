@@ -57,7 +57,7 @@ sealed class Companion:Form{
    bool roleOk=ok&&body.TryGetProperty("roleVerified",out var role)&&role.ValueKind==JsonValueKind.True;
    // Each proof depends on the one before it. Access is granted only when authorized,
    // roleVerified, the expected role id and a non-blank discordId are all present.
-   bool roleIdOk=roleOk&&body.TryGetProperty("requiredRoleId",out var rid)&&rid.GetString()=="YOUR_DISCORD_MEMBER_ROLE_ID";
+   bool roleIdOk=roleOk&&body.TryGetProperty("requiredRoleId",out var rid)&&rid.GetString()=="1372915475327090710";
    bool hasDiscord=roleIdOk&&body.TryGetProperty("discordId",out var did)&&!string.IsNullOrWhiteSpace(did.GetString());
    if(!ok||!roleOk||!roleIdOk||!hasDiscord){authorizedUntil=DateTimeOffset.MinValue;syncNote="Discord KC : preuve du role Membre absente, acces refuse";return;}
    // The pairing expiry is only ever extended, never shortened. The new value is persisted through
@@ -77,7 +77,7 @@ sealed class Companion:Form{
   }finally{accessCheckRunning=false;}
  }
  readonly System.Windows.Forms.Timer timer=new(){Interval=100};readonly HttpClient http=new(){Timeout=TimeSpan.FromSeconds(20)};readonly CancellationTokenSource pipeCts=new();NotifyIcon? tray;Pairing? pairing;bool busy;int ticks;DashboardWindow? dashboard;private AcFrame? lastFrame;
- private DateTimeOffset lastLiveFile=DateTimeOffset.MinValue,lastUploadCheck=DateTimeOffset.MinValue,lastStatusUpdate=DateTimeOffset.MinValue,lastCaptureDiagnostic=DateTimeOffset.MinValue,lastMobileRelay=DateTimeOffset.MinValue,lastMobileHistory=DateTimeOffset.MinValue,lastLibrarySync=DateTimeOffset.MinValue;private string lastCaptureReason="";readonly string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"FenleroCartel","Raldabex");readonly Dictionary<string,List<Point>> points=new();readonly HashSet<string> uploaded=new();
+ private DateTimeOffset lastLiveFile=DateTimeOffset.MinValue,lastUploadCheck=DateTimeOffset.MinValue,lastStatusUpdate=DateTimeOffset.MinValue,lastCaptureDiagnostic=DateTimeOffset.MinValue,lastMobileRelay=DateTimeOffset.MinValue,lastMobileHistory=DateTimeOffset.MinValue,lastLibrarySync=DateTimeOffset.MinValue;private string lastCaptureReason="";readonly string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BravaVo","Raldabex");readonly Dictionary<string,List<Point>> points=new();readonly HashSet<string> uploaded=new();
  private readonly Dictionary<string,string> mobileUploadedVersions=new();
  private readonly Dictionary<string,string> mobileUploadedGraphs=new();
  private DateTimeOffset accessChecked=DateTimeOffset.MinValue,authorizedUntil=DateTimeOffset.MinValue;private string syncNote="";
