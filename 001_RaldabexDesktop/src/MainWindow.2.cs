@@ -93,11 +93,11 @@ internal sealed partial class MainWindow : Form
             return new
             {
                 capturing = Bool("capturing"),
-                gameRunning = Bool("gameRunning"),
+                gameRunning = Bool("assettoCorsaDetected"),
                 reason = Str("reason"),
-                diskError = Str("diskError"),
-                currentSamples = Count("currentSamples"),
-                checkedAt = Str("checkedAt")
+                diskError = Str("recorderError"),
+                currentSamples = Count("samples"),
+                checkedAt = Str("updatedAt")
             };
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException) { return null; }

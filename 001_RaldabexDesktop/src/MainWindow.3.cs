@@ -227,17 +227,17 @@ internal sealed partial class MainWindow : Form
             // The token must be exactly 43 URL-safe base64 characters; anything else is treated as
             // no pairing and is never sent.
             if (!Regex.IsMatch(token, "^[A-Za-z0-9_-]{43}$")) return "KC_NO_PAIR";
-            // The stored apiUrl must be https on the portal host, otherwise the pairing is
-            // ignored; the request itself always goes to the fixed portal URL.
+            // The stored apiUrl must be https on the gateway host, otherwise the pairing is
+            // ignored; the request itself always goes to the fixed gateway URL.
             if (!root.TryGetProperty("apiUrl", out JsonElement apiElement)
                 || !Uri.TryCreate(apiElement.GetString(), UriKind.Absolute, out Uri? api)
                 || api.Scheme != "https"
-                || !api.Host.Equals(new Uri("https://members-portal.example").Host, StringComparison.OrdinalIgnoreCase)) return "KC_NO_PAIR";
+                || !api.Host.Equals(new Uri("https://telemetry-gateway.example").Host, StringComparison.OrdinalIgnoreCase)) return "KC_NO_PAIR";
             // An unparsable or past expiry counts as no pairing, so an expired token is never sent
             // to the server.
             if (!root.TryGetProperty("expiresAt", out JsonElement expires)
                 || !DateTimeOffset.TryParse(expires.GetString(), out DateTimeOffset expiry) || expiry <= DateTimeOffset.UtcNow) return "KC_NO_PAIR";
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://members-portal.example/api/device/access");
+            using var request = new HttpRequestMessage(HttpMethod.Get, "https://telemetry-gateway.example/api/device/access");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             using HttpResponseMessage response = await accessClient.SendAsync(request);
             // 401 and 403 mean the server rejected the device, which leads to a hard revocation;
@@ -269,7 +269,7 @@ internal sealed partial class MainWindow : Form
     }
 
     // The device payload is display-only. Role authorization still comes from /api/device/access.
-    private static string ReadVerifiedDiscordName(JsonElement root)
+    internal static string ReadVerifiedDiscordName(JsonElement root)
     {
         if (!root.TryGetProperty("displayName", out JsonElement displayName)
             || displayName.ValueKind != JsonValueKind.String) return "";

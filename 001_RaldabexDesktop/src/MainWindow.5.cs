@@ -53,7 +53,7 @@ internal sealed partial class MainWindow : Form {
             // Files under 100 bytes or over 524288000 bytes (500 × 1024 × 1024) are rejected
             // before any request is sent.
             if (info.Length is < 100 or > 524288000) { return new { ok = false, error = "Image de 500 Mo maximum" }; }
-            await using var input = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, 131072, true);
+            using var input = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, 131072, true);
             // The position is reset to zero after sniffing so the first part still starts with the
             // header bytes.
             var header = new byte[16]; int headerRead = await input.ReadAsync(header); input.Position = 0;

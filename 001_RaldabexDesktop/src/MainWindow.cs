@@ -94,8 +94,8 @@ internal sealed partial class MainWindow : Form
             Directory.CreateDirectory(ModStageDirectory);
             // The copy also uses CreateNew. If it fails, the catch deletes the partial copy, and
             // the catalog is only updated after a full copy.
-            await using (var input = new FileStream(dialog.FileName, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true))
-            await using (var output = new FileStream(StagePath(item), FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true))
+            using (var input = new FileStream(dialog.FileName, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true))
+            using (var output = new FileStream(StagePath(item), FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true))
                 await input.CopyToAsync(output);
             var rows = ReadStageCatalog(); rows.Add(item); SaveStageCatalog(rows);
             return new { ok = true, item };
@@ -141,7 +141,7 @@ internal sealed partial class MainWindow : Form
             // check in StageFinish, this means the file ends at exactly that size.
             if (bytes.Length < 1 || bytes.Length > ModBridgeChunkMax || pending.written + bytes.Length > pending.mod.size)
                 return new { ok = false, error = "Taille de l'archive invalide." };
-            await using (var output = new FileStream(pending.tempPath, FileMode.Open, FileAccess.Write, FileShare.None, 128 * 1024, true))
+            using (var output = new FileStream(pending.tempPath, FileMode.Open, FileAccess.Write, FileShare.None, 128 * 1024, true))
             {
                 output.Seek(offset, SeekOrigin.Begin);
                 await output.WriteAsync(bytes);
@@ -258,7 +258,7 @@ internal sealed partial class MainWindow : Form
                 var uploadId = draftId.ToString("D");
                 var parts = new List<object>();
                 var buffer = new byte[ModPreviewMaxBytes];
-                await using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true))
+                using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true))
                 {
                     // Each part is read in full before it is sent, so every part except the last
                     // has exactly ModPreviewMaxBytes bytes. Part numbers start at 1 and rise by

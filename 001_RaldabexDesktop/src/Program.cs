@@ -56,7 +56,7 @@ static class Companion
     }
     internal static bool CloseHud() => SendControl("CLOSE_HUD");
     internal static bool CloseDashboard() => SendControl("CLOSE_DASH");
-    private static bool SendControl(string command)
+    internal static bool SendControl(string command)
     {
         try
         {
