@@ -27,11 +27,15 @@ public class LocalSessionRecorderTests : IDisposable
     private readonly string home = Path.Combine(Path.GetTempPath(), "raldabex-tests-" + Guid.NewGuid().ToString("N"));
     private readonly DateTimeOffset start = new(2026, 1, 1, 12, 0, 0, TimeSpan.Zero);
 
-    public LocalSessionRecorderTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+    public LocalSessionRecorderTests()
+    {
+        Harness.Ensure();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+    }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Harness.DataHome);
         try { Directory.Delete(home, true); } catch (IOException) { }
     }
 

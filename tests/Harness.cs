@@ -1,0 +1,108 @@
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Raldabex.Tests;
+
+/// <summary>
+/// One UI thread with a message loop for the forms under test, the data folder of this run, and
+/// calls to the KC services stand-in (its control routes set what a real service decides).
+/// </summary>
+internal static class Harness
+{
+    internal static readonly string DataHome = Path.Combine(Path.GetTempPath(), "raldabex-run-" + Guid.NewGuid().ToString("N"));
+    internal static readonly string DataDirectory = Path.Combine(DataHome, "BravaVo", "Raldabex");
+    private static readonly Control invoker;
+    private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+    static Harness()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        Directory.CreateDirectory(DataDirectory);
+        Control? control = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            control = new Control();
+            control.CreateControl();
+            _ = control.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        invoker = control!;
+    }
+
+    internal static void Ensure() { }
+
+    /// <summary>
+    /// Ends the companions that a test's desktop started. Under Mono their process name is
+    /// mono-sgen, so they are found by their command line.
+    /// </summary>
+    internal static void KillCompanions()
+    {
+        foreach (var dir in Directory.GetDirectories("/proc"))
+        {
+            try
+            {
+                if (!int.TryParse(Path.GetFileName(dir), out var pid) || !File.ReadAllText(Path.Combine(dir, "cmdline")).Contains("Raldabex.Companion.exe")) continue;
+                System.Diagnostics.Process.GetProcessById(pid).Kill();
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { }
+        }
+    }
+
+    internal static T Ui<T>(Func<T> work) => (T)invoker.Invoke(work);
+
+    internal static void Ui(Action work) => invoker.Invoke(work);
+
+    internal static void WaitFor(Func<bool> condition, string what, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!Ui(condition))
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("Waited in vain for " + what);
+            Thread.Sleep(100);
+        }
+    }
+
+    internal static object? Field(object target, string name) =>
+        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(target);
+
+    internal static void SetField(object target, string name, object? value) =>
+        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.SetValue(target, value);
+
+    internal static object? Call(object target, string name, params object?[] args) =>
+        target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(target, args);
+
+    internal static JsonNode Kc(string path, object? body = null)
+    {
+        using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, "https://telemetry-gateway.example/control/" + path);
+        if (body != null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        using var response = http.SendAsync(request).GetAwaiter().GetResult();
+        return JsonNode.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult())!;
+    }
+
+    private static readonly Random random = new();
+
+    internal static string NewDiscordId() => (200000000000000000 + random.Next(1, int.MaxValue)).ToString();
+
+    internal static object? Property(object target, string name) =>
+        target.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(target);
+
+    /// <summary>A pairing ticket as the members API hands it to a signed-in member.</summary>
+    internal static string PairLink(string discordId)
+    {
+        Kc("next-signin", new { discordId, displayName = "Pilote Test" });
+        var handler = new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new System.Net.CookieContainer() };
+        using var client = new HttpClient(handler);
+        var callback = client.GetAsync("https://members-api.example/auth/discord").GetAwaiter().GetResult().Headers.Location!;
+        client.GetAsync(callback).GetAwaiter().GetResult();
+        using var response = client.PostAsync("https://members-api.example/api/member/desktop/ticket", new StringContent("{}")).GetAwaiter().GetResult();
+        return JsonNode.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult())!["launchUrl"]!.GetValue<string>();
+    }
+}
