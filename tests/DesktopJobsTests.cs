@@ -78,8 +78,8 @@ public class DesktopWindowTests : IDisposable
         var recorder = new LocalSessionRecorder();
         var start = DateTimeOffset.UtcNow.AddMinutes(-5);
         for (var i = 0; i < 5; i++) recorder.Record(LocalSessionRecorderTests.Frame(start.AddSeconds(i)));
+        var recorded = recorder.Current!.Id;
         recorder.Flush();
-        var recorded = recorder.History().First().Id;
 
         SignIn(id);
         Harness.WaitFor(() => RoleVerified, "member role");
@@ -137,7 +137,7 @@ public class StartupLockAndUpdaterTests : IDisposable
         Assert.Equal("Installateur refusé : taille ou empreinte SHA-256 invalide", Updater.CheckAsync(true).GetAwaiter().GetResult());
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "RALDABEX.APPS-99.0.0-setup.exe")));
 
-        Harness.Kc("release", new { version = "6.4.6", installer });
+        Harness.Kc("release", new { version = "1.0.0", installer });
         Assert.StartsWith("RALDABEX.APPS est à jour", Updater.CheckAsync(true).GetAwaiter().GetResult());
     }
 }
