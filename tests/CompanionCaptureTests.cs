@@ -19,7 +19,7 @@ public class CompanionCaptureTests : IDisposable
 
     public void Dispose()
     {
-        if (companion != null) Harness.Ui(companion.Dispose);
+        if (companion != null) Harness.Dispose(companion);
         game.Dispose();
         File.Delete(association);
         Harness.Kc("reset", new { });
@@ -44,7 +44,7 @@ public class CompanionCaptureTests : IDisposable
         Assert.Equal(3, (int)live["gear"]!);
         Assert.StartsWith("AC EN DIRECT - 150 km/h", Harness.Ui(() => ((Label)Harness.Field(companion, "status")!).Text));
 
-        Harness.Ui(companion.Dispose);
+        Harness.Dispose(companion);
         companion = null;
         var session = new LocalSessionRecorder().History().First(s => s.Track == "monza");
         Assert.Equal((1, 1, 1), (session.ObservedLaps, session.TrackLimitExcursions, session.DamageEvents));

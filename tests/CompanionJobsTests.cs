@@ -15,7 +15,7 @@ public class CompanionPairingTests : IDisposable
 
     public void Dispose()
     {
-        if (companion != null) Harness.Ui(companion.Dispose);
+        if (companion != null) Harness.Dispose(companion);
         File.Delete(association);
     }
 

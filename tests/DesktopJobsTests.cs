@@ -27,6 +27,7 @@ public class DesktopWindowTests : IDisposable
     {
         Harness.Ui(window.Dispose);
         Harness.KillCompanions();
+        Harness.Kc("reset", new { });
     }
 
     /// <summary>Posts a request as the premium page and waits for the reply to it.</summary>
@@ -68,6 +69,10 @@ public class DesktopWindowTests : IDisposable
 
         Assert.False((bool)Ask(new { action = "local-sessions" })["ok"]!);
         Assert.Equal("Action inconnue", (string?)Ask(new { action = "format-disk" })["error"]);
+
+        Ask(new { action = "window-mode", immersive = false });
+        Assert.Equal(FormBorderStyle.Sizable, Harness.Ui(() => window.FormBorderStyle));
+
     }
 
     [Fact]
@@ -88,9 +93,103 @@ public class DesktopWindowTests : IDisposable
         Assert.Contains(sessions["sessions"]!.AsArray(), s => (string?)s!["Id"] == recorded);
         Assert.Equal(5, (int)Ask(new { action = "local-session-samples", sessionId = recorded })["count"]!);
 
+        Assert.True((bool)Ask(new { action = "show-local", view = "sessions" })["ok"]!);
+        var local = (LocalWorkspace)Harness.Field(window, "local")!;
+        Assert.True(Harness.Ui(() => local.Visible));
+        var table = (DataGridView)Harness.Field(local, "table")!;
+        Assert.Contains(Harness.Ui(() => table.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Tag).ToList()), tag => tag == recorded);
+        Harness.Ui(() => { Harness.SetField(local, "selectedId", recorded); local.ShowView("telemetry"); });
+        Assert.Contains("5 mesures", Harness.Ui(() => ((Label)Harness.Field(local, "metrics")!).Text));
+
         var logout = Ask(new { action = "logout" });
         Assert.True((bool)logout["remoteRevoked"]!);
         Assert.False(RoleVerified);
+    }
+
+    private string SignInMember(bool admin = false)
+    {
+        var id = Harness.NewDiscordId();
+        Harness.Kc("member-role", new { discordId = id, granted = true });
+        Harness.Kc("admin", new { discordId = id, granted = admin });
+        SignIn(id);
+        Harness.WaitFor(() => RoleVerified, "member role");
+        return id;
+    }
+
+    [Fact]
+    public void PagePairsTheCompanionWhichTheGatewayThenConfirms()
+    {
+        SignInMember();
+        var paired = Ask(new { action = "pair" });
+        Assert.True((bool)paired["ok"]!, paired.ToJsonString());
+        Assert.Equal("KC_AUTHORIZED_DEVICE", Harness.Ui(() => ((Task<string>)Harness.Call(window, "CheckPairedDeviceAsync")!)).GetAwaiter().GetResult());
+    }
+
+    [Fact]
+    public void PortalViewGetsItsScriptsHandsLocalViewRequestsAndRefusesOtherSites()
+    {
+        SignInMember();
+        var portal = Harness.Ui(() => ((WebView2)Harness.Field(window, "web")!).CoreWebView2!);
+        Assert.True((bool)Ask(new { action = "open-site", url = "https://portal.example/" })["ok"]!);
+        Harness.WaitFor(() => portal.Source == "https://portal.example/" && portal.ExecutedScripts.Count >= 2, "portal loaded");
+        Assert.Contains((string)typeof(MainWindow).GetField("PairBridgeScript", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!, portal.ExecutedScripts);
+
+        Harness.Ui(() => portal.Navigate("https://elsewhere.example/"));
+        Harness.Ui(() => portal.PendingNavigation).GetAwaiter().GetResult();
+        Assert.Equal("https://portal.example/", portal.Source);
+
+        Harness.Ui(() => portal.PostMessageAsPage("{\"type\":\"kc-view\",\"view\":\"telemetry\"}"));
+        Assert.True(Harness.Ui(() => ((LocalWorkspace)Harness.Field(window, "local")!).Visible));
+        Assert.Equal("Site non autorisé", (string?)Ask(new { action = "open-site", url = "https://elsewhere.example/" })["error"]);
+    }
+
+    [Fact]
+    public void AdminStagesArchiveThroughChunksThenPublishesItWithPreview()
+    {
+        var png = new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13 };
+        var archive = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
+        var meta = new { title = "Pack GT3", kind = "car_pack", category = "general", author = "KC", version = "1.0", license = "Libre KC" };
+        Assert.False((bool)Ask(new { action = "mods-stage-link", meta.title, meta.kind, meta.category, meta.author, meta.version, meta.license, url = "https://example.org/x" })["ok"]!);
+
+        SignInMember(admin: true);
+        var begin = Ask(new { action = "mods-stage-begin", meta.title, meta.kind, meta.category, meta.author, meta.version, meta.license, filename = "pack.zip", size = archive.Length, preview = Convert.ToBase64String(png) });
+        var uploadId = (string)begin["uploadId"]!;
+        Assert.False((bool)Ask(new { action = "mods-stage-chunk", uploadId, offset = 10, encoded = Convert.ToBase64String(archive) })["ok"]!);
+        Assert.Equal(archive.Length, (int)Ask(new { action = "mods-stage-chunk", uploadId, offset = 0, encoded = Convert.ToBase64String(archive) })["written"]!);
+        Assert.True((bool)Ask(new { action = "mods-stage-finish", uploadId })["ok"]!);
+        Assert.Contains(Ask(new { action = "mods-stage-list" })["items"]!.AsArray(), i => (string?)i!["id"] == uploadId && (string?)i["previewUrl"] != null);
+
+        var published = Ask(new { action = "mods-stage-publish", modId = uploadId });
+        Assert.True((bool)published["ok"]!, published.ToJsonString());
+        var mod = Harness.Kc("state")["mods"]!.AsArray().Single();
+        Assert.Equal((true, archive.Length, png.Length), ((bool)mod!["published"]!, (int)mod["size"]!, (int)mod["preview"]!));
+    }
+
+    [Fact]
+    public void MemberReadsLeaderboardWritesChallengeAndSetsPresence()
+    {
+        var id = SignInMember();
+        Harness.Kc("leaderboard", new { track = "spa", car = "ks_porsche", driver = "Pilote", lapMs = 138_000 });
+        var board = Ask(new { action = "official-leaderboard", track = "spa", car = "ks_porsche" });
+        Assert.Equal(138_000, (int)board["data"]!["entries"]![0]!["lapMs"]!);
+        Assert.False((bool)Ask(new { action = "official-leaderboard", track = "spa" })["ok"]!);
+
+        Assert.True((bool)Ask(new { action = "official-write", path = "/api/member/pilots/challenges", method = "POST", payload = new { track = "spa" } })["ok"]!);
+        Assert.Equal("Action de publication non autorisée", (string?)Ask(new { action = "official-write", path = "/api/member/pilots/presence", method = "DELETE" })["error"]);
+
+        Assert.True((bool)Ask(new { action = "presence" })["ok"]!);
+        Assert.True((bool)Harness.Kc("state")["presence"]![id]!);
+    }
+
+    [Fact]
+    public void PageIsToldOfNewerVersionAndItsInstallRequestIsAnswered()
+    {
+        Harness.Kc("release", new { version = "99.0.0", installer = Convert.ToBase64String(new byte[64]), sha256 = new string('0', 64) });
+        Harness.Ui(() => (Task)Harness.Call(window, "PremiumCheckUpdateAsync")!).GetAwaiter().GetResult();
+        Assert.Contains(page.PostedMessages, m => m.Contains("\"event\":\"update\"") && m.Contains("99.0.0"));
+        var answer = Ask(new { action = "update-install" });
+        Assert.False((bool)answer["ok"]!);
+        Assert.Contains("SHA-256", (string?)answer["error"]);
     }
 
     [Fact]
@@ -127,6 +226,45 @@ public class StartupLockAndUpdaterTests : IDisposable
         Assert.False(KcStartupLock.HasCurrentAccess());
         Pairing("https://elsewhere.example/", DateTimeOffset.UtcNow.AddDays(1));
         Assert.False(KcStartupLock.HasCurrentAccess());
+    }
+
+    private static string InstallerThatLeavesAMark()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "raldabex-installer-" + Guid.NewGuid().ToString("N") + ".exe");
+        var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
+            new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = path },
+            "class Setup { static void Main() { System.IO.File.WriteAllText(System.Reflection.Assembly.GetEntryAssembly().Location + \".ran\", \"ok\"); } }");
+        Assert.Empty(compiled.Errors);
+        return Convert.ToBase64String(File.ReadAllBytes(path));
+    }
+
+    [Fact]
+    public void CompanionUpdateCheckRunsDesktopUpdaterThatClosesCompanionAndStartsCheckedInstaller()
+    {
+        var installed = Path.Combine(Path.GetTempPath(), "RALDABEX.APPS-99.0.0-setup.exe");
+        File.Delete(installed + ".ran");
+        Harness.Kc("release", new { version = "99.0.0", installer = InstallerThatLeavesAMark() });
+        // Every 86,400th timer tick (about 2.4 hours) the companion starts RALDABEX.APPS.exe --check-updates.
+        var companion = Harness.Ui(() => { var c = new Companion(null); Harness.SetField(c, "ticks", 86_399); c.Show(); return c; });
+        Harness.WaitFor(() => companion.IsDisposed, "companion told EXIT_FOR_UPDATE", 60);
+        Harness.WaitFor(() => File.Exists(installed + ".ran"), "installer started", 30);
+        Harness.Dispose(companion);
+    }
+
+    [Fact]
+    public void StartCompanionModeStartsCompanionOnlyForCurrentPairing()
+    {
+        bool CompanionRuns() => Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains("Raldabex.Companion.exe\0--minimized"); } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; } });
+        void Run() => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "RALDABEX.APPS.exe --start-companion") { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory })!.WaitForExit(60_000);
+
+        Pairing("https://telemetry-gateway.example/", DateTimeOffset.UtcNow.AddMinutes(-1));
+        Run();
+        Thread.Sleep(1500);
+        Assert.False(CompanionRuns());
+        Pairing("https://telemetry-gateway.example/", DateTimeOffset.UtcNow.AddDays(1));
+        Run();
+        try { Harness.WaitFor(CompanionRuns, "companion started"); }
+        finally { Harness.KillCompanions(); }
     }
 
     [Fact]

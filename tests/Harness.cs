@@ -40,6 +40,24 @@ internal static class Harness
     internal static void Ensure() { }
 
     /// <summary>
+    /// Disposes a companion made by a test. Under Mono a cancelled WaitForConnectionAsync keeps its
+    /// pipe listening, so one connection is made to let that loop see the cancellation and end.
+    /// </summary>
+    internal static void Dispose(Companion companion)
+    {
+        Ui(() => { if (!companion.IsDisposed) companion.Dispose(); });
+        try
+        {
+            using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", "kc-raldabex-pair", System.IO.Pipes.PipeDirection.Out);
+            pipe.Connect(500);
+            using var writer = new StreamWriter(pipe) { AutoFlush = true };
+            writer.WriteLine("SHOW");
+        }
+        catch (Exception ex) when (ex is TimeoutException or IOException) { }
+        Thread.Sleep(100);
+    }
+
+    /// <summary>
     /// Ends the companions that a test's desktop started. Under Mono their process name is
     /// mono-sgen, so they are found by their command line.
     /// </summary>

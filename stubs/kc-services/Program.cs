@@ -315,6 +315,7 @@ async Task<IResult> Control(HttpContext c, string path)
         case "/control/reset":
             foreach (var m in members.Values) { m.Role = false; m.Admin = false; }
             results.Clear(); telemetry.Clear(); leaderboard.Clear(); received.Clear(); manifest = null; releases.Clear();
+            drafts.Clear(); photos.Clear(); presence.Clear();
             return Json(new JsonObject { ["ok"] = true });
     }
     return Results.NotFound();
