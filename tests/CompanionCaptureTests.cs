@@ -148,6 +148,14 @@ public class CompanionDisplayTests : IDisposable
         var reloaded = Overlay!;
         Assert.Equal((3, 70, "GT GREEN", false), Harness.Ui(() => (reloaded.LedLevel, reloaded.OpacityPercent, reloaded.PaletteName, reloaded.Floating)));
         Assert.Equal(moved, Harness.Ui(() => ((List<KcOverlayWindow.HudItem>)Harness.Field(reloaded, "items")!).First(i => i.Id == "gear").X), 3);
+
+        // Module toggle from the HUD menu, then the close card of edit mode.
+        Harness.Ui(() => reloaded.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "Afficher : Volant").Checked = true);
+        Assert.True(Harness.Ui(() => ((List<KcOverlayWindow.HudItem>)Harness.Field(reloaded, "items")!).First(i => i.Id == "steer").Visible));
+        Assert.True(System.Text.Json.JsonSerializer.Deserialize<KcOverlayWindow.HudState>(File.ReadAllText(layout))!.Items!.First(i => i.Id == "steer").Visible);
+        Harness.Ui(() => reloaded.SetEditing(true));
+        Harness.Ui(() => Harness.Call(reloaded, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, reloaded.Width - 100, 30, 0)));
+        Assert.True(Harness.Ui(() => reloaded.IsDisposed));
     }
 
     [Fact]

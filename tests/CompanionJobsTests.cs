@@ -57,10 +57,73 @@ public class CompanionPairingTests : IDisposable
     }
 
     [Fact]
-    public void InvalidLinkIsRejectedWithoutCallingTheGateway()
+    public void InvalidLinkIsRejectedAndLinkProtocolIsRegistered()
     {
         var c = Start("raldabex-kc://pair?ticket=short");
         Harness.WaitFor(() => StatusText(c).StartsWith("Lien d'association invalide"), "rejection");
         Assert.False(File.Exists(association));
+        using var command = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\raldabex-kc\shell\open\command");
+        Assert.EndsWith("\" \"%1\"", (string)command!.GetValue("")!);
+    }
+
+    [Fact]
+    public void SecondLaunchHandsItsLinkToTheRunningCopyOverThePipe()
+    {
+        var main = typeof(Companion).Assembly.EntryPoint!;
+        var first = new Thread(() => main.Invoke(null, [new[] { "--minimized" }]));
+        first.SetApartmentState(ApartmentState.STA);
+        first.Start();
+        try
+        {
+            Thread.Sleep(3000);
+            var id = Harness.NewDiscordId();
+            Harness.Kc("member-role", new { discordId = id, granted = true });
+            main.Invoke(null, [new[] { Harness.PairLink(id) }]);
+            Harness.WaitFor(() => File.Exists(association), "pairing by the running copy");
+        }
+        finally
+        {
+            main.Invoke(null, [new[] { "EXIT_FOR_UPDATE" }]);
+            Assert.True(first.Join(20_000));
+        }
+    }
+
+    [Fact]
+    public void ConfirmedMemberUsesTrayMenuForHudAndDashboardAndKeepsAccessThroughAnOutage()
+    {
+        var id = Harness.NewDiscordId();
+        Harness.Kc("member-role", new { discordId = id, granted = true });
+        var c = Start(Harness.PairLink(id));
+        Harness.WaitFor(() => (bool)Harness.Property(c, "AccessAllowed")!, "member access");
+        var menu = Harness.Ui(() => ((NotifyIcon)Harness.Field(c, "tray")!).ContextMenuStrip.Items);
+        DashboardWindow? Dashboard() => (DashboardWindow?)Harness.Field(c, "dashboard");
+
+        Harness.Ui(() => menu[1].PerformClick());
+        Harness.WaitFor(() => Dashboard()?.IsDisposed == false && Harness.Field(Dashboard()!, "overlay") != null, "HUD open");
+        Harness.Ui(() => menu[2].PerformClick());
+        Assert.Null(Harness.Ui(() => Harness.Field(Dashboard()!, "overlay")));
+        Harness.Ui(() => menu[3].PerformClick());
+        Assert.Null(Harness.Ui(() => Dashboard()));
+
+        // A gateway outage keeps the recent confirmation instead of closing access.
+        Harness.Kc("outage", new { on = true });
+        try
+        {
+            Harness.Ui(() => Harness.SetField(c, "accessChecked", DateTimeOffset.MinValue));
+            Harness.WaitFor(() => ((string)Harness.Field(c, "syncNote")!).StartsWith("Discord : connexion temporairement instable"), "grace");
+            Assert.True((bool)Harness.Property(c, "AccessAllowed")!);
+        }
+        finally { Harness.Kc("outage", new { on = false }); }
+    }
+
+    [Fact]
+    public void AutomaticAssociationButtonStartsTheDesktop()
+    {
+        bool DesktopRuns() => Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains("RALDABEX.APPS.exe"); } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; } });
+        var c = Start(null);
+        Harness.Ui(() => ((Button)Harness.Field(c, "connect")!).PerformClick());
+        try { Harness.WaitFor(DesktopRuns, "RALDABEX.APPS started"); }
+        finally { Harness.KillProcesses("RALDABEX.APPS.exe"); }
+        Assert.StartsWith("Retourne dans RALDABEX.APPS", StatusText(c));
     }
 }

@@ -70,6 +70,13 @@ public class DesktopWindowTests : IDisposable
         Assert.False((bool)Ask(new { action = "local-sessions" })["ok"]!);
         Assert.Equal("Action inconnue", (string?)Ask(new { action = "format-disk" })["error"]);
 
+        var assetto = Path.Combine(Harness.DataHome, "steam", "steamapps", "common", "assettocorsa");
+        Directory.CreateDirectory(Path.Combine(assetto, "content", "cars"));
+        using (var steam = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam")) steam.SetValue("SteamPath", Path.Combine(Harness.DataHome, "steam"));
+        try { Harness.Ui(() => Harness.Call(window, "LoadAssettoLibraryRoot")); }
+        finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Valve\Steam"); }
+        Assert.Contains(page.PostedMessages, m => m.Contains("\"event\":\"assetto-library\"") && m.Contains(JsonSerializer.Serialize(assetto)));
+
         Ask(new { action = "window-mode", immersive = false });
         Assert.Equal(FormBorderStyle.Sizable, Harness.Ui(() => window.FormBorderStyle));
 
@@ -100,6 +107,11 @@ public class DesktopWindowTests : IDisposable
         Assert.Contains(Harness.Ui(() => table.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Tag).ToList()), tag => tag == recorded);
         Harness.Ui(() => { Harness.SetField(local, "selectedId", recorded); local.ShowView("telemetry"); });
         Assert.Contains("5 mesures", Harness.Ui(() => ((Label)Harness.Field(local, "metrics")!).Text));
+
+        File.WriteAllText(Path.Combine(Harness.DataDirectory, "live-telemetry.json"), JsonSerializer.Serialize(new { timestamp = DateTimeOffset.UtcNow.ToString("O"), track = "spa", car = "ks_porsche", speedKmh = 123.4f, rpm = 4567, gear = 3, completedLaps = 2 }));
+        Harness.Ui(() => (Task)Harness.Call(window, "UpdateLocalTelemetry")!).GetAwaiter().GetResult();
+        Assert.Equal("AC LIVE : 123 km/h · 4567 rpm", Harness.Ui(() => ((Label)Harness.Field(window, "live")!).Text));
+        Assert.Equal(2, (int)Ask(new { action = "status" })["telemetry"]!["lap"]!);
 
         var logout = Ask(new { action = "logout" });
         Assert.True((bool)logout["remoteRevoked"]!);

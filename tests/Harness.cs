@@ -58,16 +58,18 @@ internal static class Harness
     }
 
     /// <summary>
-    /// Ends the companions that a test's desktop started. Under Mono their process name is
+    /// Ends the programs that a test started as processes. Under Mono their process name is
     /// mono-sgen, so they are found by their command line.
     /// </summary>
-    internal static void KillCompanions()
+    internal static void KillCompanions() => KillProcesses("Raldabex.Companion.exe");
+
+    internal static void KillProcesses(string exe)
     {
         foreach (var dir in Directory.GetDirectories("/proc"))
         {
             try
             {
-                if (!int.TryParse(Path.GetFileName(dir), out var pid) || !File.ReadAllText(Path.Combine(dir, "cmdline")).Contains("Raldabex.Companion.exe")) continue;
+                if (!int.TryParse(Path.GetFileName(dir), out var pid) || !File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(exe)) continue;
                 System.Diagnostics.Process.GetProcessById(pid).Kill();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { }

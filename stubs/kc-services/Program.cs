@@ -32,6 +32,7 @@ var presence = new ConcurrentDictionary<string, bool>();
 var releases = new ConcurrentDictionary<string, byte[]>();
 JsonObject? manifest = null;
 string? nextSignIn = null;
+bool outage = false;
 int counter = 0;
 
 string Token() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
@@ -63,7 +64,7 @@ app.Run(async c =>
     else if (host == "portal.example") answer = Results.Content("<!DOCTYPE html><html lang=\"fr\"><body><h1>Portail KC</h1><a href=\"/auth/discord\">Connexion Discord</a></body></html>", "text/html");
     else if (host == "releases.example") answer = path == "/raldabex/manifest.json" && manifest != null ? Json(manifest)
         : path.StartsWith("/raldabex/installer/") && releases.TryGetValue(path[20..], out var file) ? Results.Bytes(file, "application/octet-stream") : Results.NotFound();
-    else if (host == "telemetry-gateway.example") answer = await Gateway(c, path);
+    else if (host == "telemetry-gateway.example") answer = outage ? Error("Service indisponible", 503) : await Gateway(c, path);
     else if (host == "members-api.example") answer = await MembersApi(c, path);
     else if (host == "community-api.example") answer = await Community(c, path);
     await (answer ?? Results.NotFound()).ExecuteAsync(c);
@@ -311,6 +312,9 @@ async Task<IResult> Control(HttpContext c, string path)
                 ["sha256"] = (string?)body["sha256"] ?? Convert.ToHexString(SHA256.HashData(bytes)), ["channel"] = "stable",
                 ["sizeBytes"] = (long?)body["sizeBytes"] ?? bytes.Length
             };
+            return Json(new JsonObject { ["ok"] = true });
+        case "/control/outage":
+            outage = (bool?)body["on"] ?? false;
             return Json(new JsonObject { ["ok"] = true });
         case "/control/reset":
             foreach (var m in members.Values) { m.Role = false; m.Admin = false; }
