@@ -111,16 +111,21 @@ public class DesktopWindowTests : IDisposable
         File.WriteAllText(Path.Combine(Harness.DataDirectory, "live-telemetry.json"), JsonSerializer.Serialize(new { timestamp = DateTimeOffset.UtcNow.ToString("O"), track = "spa", car = "ks_porsche", speedKmh = 123.4f, rpm = 4567, gear = 3, completedLaps = 2 }));
         Harness.Ui(() => (Task)Harness.Call(window, "UpdateLocalTelemetry")!).GetAwaiter().GetResult();
         Assert.Equal("AC LIVE : 123 km/h · 4567 rpm", Harness.Ui(() => ((Label)Harness.Field(window, "live")!).Text));
-        Assert.Equal(2, (int)Ask(new { action = "status" })["telemetry"]!["lap"]!);
+        File.WriteAllText(Path.Combine(Harness.DataDirectory, "telemetry-state.json"), JsonSerializer.Serialize(new { updatedAt = DateTimeOffset.UtcNow.ToString("O"), capturing = true, reason = "Capture locale en cours", assettoCorsaDetected = true, samples = 42, recorderError = "" }));
+        var status = Ask(new { action = "status" });
+        Assert.Equal(2, (int)status["telemetry"]!["lap"]!);
+        Assert.Equal((true, 42), ((bool)status["capture"]!["gameRunning"]!, (int)status["capture"]!["currentSamples"]!));
 
         var logout = Ask(new { action = "logout" });
         Assert.True((bool)logout["remoteRevoked"]!);
         Assert.False(RoleVerified);
     }
 
+    private string SignedIn = "";
+
     private string SignInMember(bool admin = false)
     {
-        var id = Harness.NewDiscordId();
+        var id = SignedIn = Harness.NewDiscordId();
         Harness.Kc("member-role", new { discordId = id, granted = true });
         Harness.Kc("admin", new { discordId = id, granted = admin });
         SignIn(id);
@@ -153,6 +158,12 @@ public class DesktopWindowTests : IDisposable
         Harness.Ui(() => portal.PostMessageAsPage("{\"type\":\"kc-view\",\"view\":\"telemetry\"}"));
         Assert.True(Harness.Ui(() => ((LocalWorkspace)Harness.Field(window, "local")!).Visible));
         Assert.Equal("Site non autorisé", (string?)Ask(new { action = "open-site", url = "https://elsewhere.example/" })["error"]);
+
+        // A pairing link met in the portal goes to the companion, which pairs this PC.
+        var association = Path.Combine(Harness.DataDirectory, "association.json");
+        var link = Harness.PairLink(SignedIn);
+        Harness.Ui(() => portal.PostMessageAsPage(JsonSerializer.Serialize(new { type = "kc-pair", url = link })));
+        Harness.WaitFor(() => File.Exists(association), "companion paired", 60);
     }
 
     [Fact]
@@ -202,6 +213,20 @@ public class DesktopWindowTests : IDisposable
         var answer = Ask(new { action = "update-install" });
         Assert.False((bool)answer["ok"]!);
         Assert.Contains("SHA-256", (string?)answer["error"]);
+    }
+
+    [Fact]
+    public void SwitchAccountSignsOutThenSignsTheNextAccountIn()
+    {
+        SignInMember();
+        var next = Harness.NewDiscordId();
+        Harness.Kc("next-signin", new { discordId = next, displayName = "Autre pilote" });
+        int Logins() => page.PostedMessages.Count(m => m.Contains("\"event\":\"login\""));
+        var before = Logins();
+        Assert.True((bool)Ask(new { action = "switch-account" })["ok"]!);
+        Harness.WaitFor(() => Logins() > before, "second sign-in");
+        Assert.False(RoleVerified);
+        Assert.Contains("rôle Membre KC non confirmé", Harness.Ui(() => (string)Harness.Field(window, "authDiagnostic")!));
     }
 
     [Fact]
