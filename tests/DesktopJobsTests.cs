@@ -31,15 +31,29 @@ public class DesktopWindowTests : IDisposable
     }
 
     /// <summary>Posts a request as the premium page and waits for the reply to it.</summary>
-    private JsonNode Ask(object request)
+    private JsonNode Ask(object request) => Reply(Post(request));
+
+    private int Post(object request)
     {
         var message = JsonSerializer.SerializeToNode(request)!.AsObject();
         var id = Interlocked.Increment(ref nextId);
         message["id"] = id;
-        Harness.Ui(() => page.PostMessageAsPage(message.ToJsonString()));
+        Harness.UiPost(() => page.PostMessageAsPage(message.ToJsonString()));
+        return id;
+    }
+
+    private JsonNode Reply(int id)
+    {
         string? reply = null;
-        Harness.WaitFor(() => (reply = page.PostedMessages.FirstOrDefault(m => JsonNode.Parse(m)!["replyTo"]?.GetValue<int>() == id)) != null, "reply to " + message.ToJsonString());
+        Harness.WaitFor(() => (reply = page.PostedMessages.FirstOrDefault(m => JsonNode.Parse(m)!["replyTo"]?.GetValue<int>() == id)) != null, "reply to request " + id);
         return JsonNode.Parse(reply!)!;
+    }
+
+    private static string TempFile(string name, byte[] bytes)
+    {
+        var path = Path.Combine(Harness.DataHome, Guid.NewGuid().ToString("N") + "-" + name);
+        File.WriteAllBytes(path, bytes);
+        return path;
     }
 
     private bool RoleVerified => Harness.Ui(() => (bool)Harness.Field(window, "roleVerified")!);
@@ -186,6 +200,51 @@ public class DesktopWindowTests : IDisposable
         Assert.True((bool)published["ok"]!, published.ToJsonString());
         var mod = Harness.Kc("state")["mods"]!.AsArray().Single();
         Assert.Equal((true, archive.Length, png.Length), ((bool)mod!["published"]!, (int)mod["size"]!, (int)mod["preview"]!));
+
+        // Members download the published archive through the save dialog.
+        var saved = Path.Combine(Harness.DataHome, Guid.NewGuid().ToString("N") + ".zip");
+        var download = Post(new { action = "mod-download", modId = (string)mod["id"]! });
+        Harness.ChooseFile(saved);
+        Assert.True((bool)Reply(download)["ok"]!);
+        Assert.Equal(archive, File.ReadAllBytes(saved));
+    }
+
+    [Fact]
+    public void PickedArchiveIsCopiedIntoTheLocalModBank()
+    {
+        var archive = TempFile("circuit.zip", new byte[5000]);
+        var picked = Post(new { action = "mods-stage-pick", title = "Circuit KC", kind = "track", category = "server_race", author = "KC", version = "2.0", license = "Libre KC" });
+        Harness.ChooseFile(archive);
+        var item = Reply(picked)["item"]!;
+        Assert.Equal(("circuit.zip", 5000L), (((string)item["filename"]!).Substring(33), (long)item["size"]!));
+        Assert.Equal(5000, new FileInfo(Path.Combine(Harness.DataDirectory, "mods-to-publish", (string)item["id"]! + ".zip")).Length);
+    }
+
+    [Fact]
+    public void MemberPublishesPhotoInEightMegabyteParts()
+    {
+        SignInMember();
+        var photo = new byte[9_000_000];
+        photo[0] = 255; photo[1] = 216; photo[2] = 255;
+        var upload = Post(new { action = "community-photo", caption = "Spa au lever du jour" });
+        Harness.ChooseFile(TempFile("spa.jpg", photo));
+        Assert.True((bool)Reply(upload)["ok"]!);
+        Assert.Contains(page.PostedMessages, m => m.Contains("\"event\":\"community-upload-progress\"") && m.Contains("\"percent\":93"));
+        var published = Harness.Kc("state")["photos"]!.AsArray().Single();
+        Assert.Equal((true, 9_000_000), ((bool)published!["published"]!, (int)published["size"]!));
+    }
+
+    [Fact]
+    public void PickedWallpaperIsCheckedByItsSignature()
+    {
+        var fake = Post(new { action = "wallpaper-pick" });
+        Harness.ChooseFile(TempFile("fond.png", Enumerable.Repeat((byte)'x', 500).ToArray()));
+        Assert.False((bool)Reply(fake)["ok"]!);
+        var png = new byte[500];
+        new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }.CopyTo(png, 0);
+        var real = Post(new { action = "wallpaper-pick" });
+        Harness.ChooseFile(TempFile("fond.png", png));
+        Assert.StartsWith("https://raldabex-media.local/wallpaper.png?v=", (string)Reply(real)["wallpaperUrl"]!);
     }
 
     [Fact]

@@ -80,6 +80,9 @@ internal static class Harness
 
     internal static void Ui(Action work) => invoker.Invoke(work);
 
+    /// <summary>Queues work on the UI thread without waiting, for work that opens a modal dialog.</summary>
+    internal static void UiPost(Action work) => invoker.BeginInvoke(work);
+
     internal static void WaitFor(Func<bool> condition, string what, int seconds = 30)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
@@ -88,6 +91,18 @@ internal static class Harness
             if (DateTime.UtcNow > end) throw new TimeoutException("Waited in vain for " + what);
             Thread.Sleep(100);
         }
+    }
+
+    /// <summary>Answers the open or save dialog that the program shows, as a user would.</summary>
+    internal static void ChooseFile(string path)
+    {
+        Form? dialog = null;
+        WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm")) != null, "file dialog");
+        Ui(() =>
+        {
+            dialog!.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.GetType() == typeof(ComboBox)).Text = path;
+            dialog.Controls.OfType<Button>().First(b => b.Text is "Open" or "Save").PerformClick();
+        });
     }
 
     internal static object? Field(object target, string name) =>
