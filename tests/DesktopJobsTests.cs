@@ -121,10 +121,15 @@ public class DesktopWindowTests : IDisposable
         Assert.Contains(Harness.Ui(() => table.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Tag).ToList()), tag => tag == recorded);
         Harness.Ui(() => { Harness.SetField(local, "selectedId", recorded); local.ShowView("telemetry"); });
         Assert.Contains("5 mesures", Harness.Ui(() => ((Label)Harness.Field(local, "metrics")!).Text));
+        var chart = (Control)Harness.Field(local, "chart")!;
+        Harness.Ui(() => { ((ComboBox)Harness.Field(local, "measurement")!).SelectedIndex = 1; ((ComboBox)Harness.Field(local, "graphStyle")!).SelectedIndex = 2; ((ComboBox)Harness.Field(local, "graphSize")!).SelectedIndex = 2; });
+        Assert.Equal((1, 2, 480), Harness.Ui(() => ((int)Harness.Property(chart, "Metric")!, (int)Harness.Property(chart, "RenderStyle")!, chart.Height)));
 
         File.WriteAllText(Path.Combine(Harness.DataDirectory, "live-telemetry.json"), JsonSerializer.Serialize(new { timestamp = DateTimeOffset.UtcNow.ToString("O"), track = "spa", car = "ks_porsche", speedKmh = 123.4f, rpm = 4567, gear = 3, completedLaps = 2 }));
         Harness.Ui(() => (Task)Harness.Call(window, "UpdateLocalTelemetry")!).GetAwaiter().GetResult();
         Assert.Equal("AC LIVE : 123 km/h · 4567 rpm", Harness.Ui(() => ((Label)Harness.Field(window, "live")!).Text));
+        Harness.Ui(() => local.ShowView("live"));
+        Assert.Equal("123 km/h", Harness.Ui(() => ((Label)Harness.Field(local, "activeSpeed")!).Text));
         File.WriteAllText(Path.Combine(Harness.DataDirectory, "telemetry-state.json"), JsonSerializer.Serialize(new { updatedAt = DateTimeOffset.UtcNow.ToString("O"), capturing = true, reason = "Capture locale en cours", assettoCorsaDetected = true, samples = 42, recorderError = "" }));
         var status = Ask(new { action = "status" });
         Assert.Equal(2, (int)status["telemetry"]!["lap"]!);
