@@ -353,19 +353,24 @@ public class StartupLockAndUpdaterTests : IDisposable
     }
 
     [Fact]
-    public void StartCompanionModeStartsCompanionOnlyForCurrentPairing()
+    public void StartCompanionAndBackgroundModesStartCompanionOnlyForCurrentPairing()
     {
         bool CompanionRuns() => Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains("Raldabex.Companion.exe\0--minimized"); } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; } });
-        void Run() => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "RALDABEX.APPS.exe --start-companion") { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory })!.WaitForExit(60_000);
+        void Run(string mode) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "RALDABEX.APPS.exe " + mode) { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory })!.WaitForExit(60_000);
 
         Pairing("https://telemetry-gateway.example/", DateTimeOffset.UtcNow.AddMinutes(-1));
-        Run();
+        Run("--start-companion");
+        Run("--background");
         Thread.Sleep(1500);
         Assert.False(CompanionRuns());
         Pairing("https://telemetry-gateway.example/", DateTimeOffset.UtcNow.AddDays(1));
-        Run();
-        try { Harness.WaitFor(CompanionRuns, "companion started"); }
-        finally { Harness.KillCompanions(); }
+        foreach (var mode in new[] { "--start-companion", "--background" })
+        {
+            Run(mode);
+            try { Harness.WaitFor(CompanionRuns, "companion started by " + mode); }
+            finally { Harness.KillCompanions(); }
+            Harness.WaitFor(() => !CompanionRuns(), "companion ended");
+        }
     }
 
     [Fact]
