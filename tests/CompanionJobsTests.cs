@@ -119,7 +119,7 @@ public class CompanionPairingTests : IDisposable
     [Fact]
     public void AutomaticAssociationButtonStartsTheDesktop()
     {
-        bool DesktopRuns() => Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains("RALDABEX.APPS.exe"); } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; } });
+        bool DesktopRuns() => Harness.Processes("RALDABEX.APPS.exe").Count > 0;
         var c = Start(null);
         Harness.Ui(() => ((Button)Harness.Field(c, "connect")!).PerformClick());
         try { Harness.WaitFor(DesktopRuns, "RALDABEX.APPS started"); }

@@ -355,7 +355,7 @@ public class StartupLockAndUpdaterTests : IDisposable
     [Fact]
     public void StartCompanionAndBackgroundModesStartCompanionOnlyForCurrentPairing()
     {
-        bool CompanionRuns() => Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains("Raldabex.Companion.exe\0--minimized"); } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; } });
+        bool CompanionRuns() => Harness.Processes("Raldabex.Companion.exe\0--minimized").Count > 0;
         void Run(string mode) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "RALDABEX.APPS.exe " + mode) { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory })!.WaitForExit(60_000);
 
         Pairing("https://telemetry-gateway.example/", DateTimeOffset.UtcNow.AddMinutes(-1));

@@ -58,21 +58,31 @@ internal static class Harness
     }
 
     /// <summary>
-    /// Ends the programs that a test started as processes. Under Mono their process name is
-    /// mono-sgen, so they are found by their command line.
+    /// The process ids whose command line holds the given text. Under Mono every program's process
+    /// name is mono-sgen, so the programs a test started are found by their command line.
     /// </summary>
-    internal static void KillCompanions() => KillProcesses("Raldabex.Companion.exe");
-
-    internal static void KillProcesses(string exe)
+    internal static List<int> Processes(string commandLine)
     {
+        var found = new List<int>();
         foreach (var dir in Directory.GetDirectories("/proc"))
         {
             try
             {
-                if (!int.TryParse(Path.GetFileName(dir), out var pid) || !File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(exe)) continue;
-                System.Diagnostics.Process.GetProcessById(pid).Kill();
+                if (int.TryParse(Path.GetFileName(dir), out var pid) && File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(commandLine)) found.Add(pid);
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+        return found;
+    }
+
+    internal static void KillCompanions() => KillProcesses("Raldabex.Companion.exe");
+
+    internal static void KillProcesses(string exe)
+    {
+        foreach (var pid in Processes(exe))
+        {
+            try { System.Diagnostics.Process.GetProcessById(pid).Kill(); }
+            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { }
         }
     }
 

@@ -301,7 +301,7 @@ internal sealed partial class MainWindow : Form
                 "visual-preferences" => ReadVisualPreferences(),
                 "visual-preferences-save" => SaveVisualPreferences(root),
                 "wallpaper-pick" => PickWallpaper(),
-                "login" => Login(PremiumField(root, "provider") == "steam" ? "steam" : "discord"),
+                "login" => Done(() => ShowAuthentication(PremiumField(root, "provider") == "steam" ? "steam" : "discord")),
                 "logout" => await LogoutDiscordAsync(),
                 "switch-account" => await SwitchDiscordAsync(),
                 "presence" => await UpdateKcPresenceAsync(root.TryGetProperty("offline", out var offline) && offline.ValueKind == JsonValueKind.True),
@@ -329,12 +329,6 @@ internal sealed partial class MainWindow : Form
     private static object Done(Action action)
     {
         action();
-        return new { ok = true };
-    }
-
-    private object Login(string provider)
-    {
-        ShowAuthentication(provider);
         return new { ok = true };
     }
 
