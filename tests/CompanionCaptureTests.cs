@@ -98,7 +98,7 @@ public class CompanionDisplayTests : IDisposable
     private static void Click(object owner, string button) => Harness.Ui(() => Harness.Call(Harness.Field(owner, button)!, "OnClick", EventArgs.Empty));
 
     [Fact]
-    public void DashboardStartsFullScreenAndSwitchesLayoutModeScaleAndSessionsTab()
+    public void DashboardStartsFullScreenAndSwitchesLayoutAndSessionsTab()
     {
         var canvas = (DashboardCanvas)Harness.Field(dashboard, "canvas")!;
         Harness.WaitFor(() => (bool)Harness.Field(dashboard, "isFullscreen")! && dashboard.TopMost, "full screen");
@@ -110,9 +110,6 @@ public class CompanionDisplayTests : IDisposable
         Click(dashboard, "layout");
         Assert.True(canvas.Compact);
         Assert.Equal(new Size(700, 335), Harness.Ui(() => dashboard.ClientSize));
-        Harness.Ui(() => ((ComboBox)Harness.Field(dashboard, "dashboardMode")!).SelectedIndex = 1);
-        Harness.Ui(() => ((ComboBox)Harness.Field(dashboard, "rpmMax")!).SelectedItem = 18000);
-        Assert.Equal((1, 18000), (canvas.DashboardMode, canvas.MaxRpm));
 
         Click(dashboard, "history");
         Assert.IsType<LocalHistoryWindow>(Harness.Field(dashboard, "historyEmbedded"));

@@ -78,7 +78,9 @@ public class CompanionPairingTests : IDisposable
             Thread.Sleep(3000);
             var id = Harness.NewDiscordId();
             Harness.Kc("member-role", new { discordId = id, granted = true });
-            main.Invoke(null, [new[] { Harness.PairLink(id) }]);
+            // Another process, started the way the desktop starts the companion after a sign-in.
+            var second = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "Raldabex.Companion.exe --minimized " + Harness.PairLink(id)) { UseShellExecute = false, WorkingDirectory = AppContext.BaseDirectory })!;
+            Assert.True(second.WaitForExit(20_000), "second companion still running");
             Harness.WaitFor(() => File.Exists(association), "pairing by the running copy");
         }
         finally
@@ -121,9 +123,24 @@ public class CompanionPairingTests : IDisposable
     {
         bool DesktopRuns() => Harness.Processes("RALDABEX.APPS.exe").Count > 0;
         var c = Start(null);
-        Harness.Ui(() => ((Button)Harness.Field(c, "connect")!).PerformClick());
+        // Read in the same UI call, before the next timer tick rewrites the status.
+        var said = Harness.Ui(() => { ((Button)Harness.Field(c, "connect")!).PerformClick(); return ((Label)Harness.Field(c, "status")!).Text; });
         try { Harness.WaitFor(DesktopRuns, "RALDABEX.APPS started"); }
         finally { Harness.KillProcesses("RALDABEX.APPS.exe"); }
-        Assert.StartsWith("Retourne dans RALDABEX.APPS", StatusText(c));
+        Assert.StartsWith("Retourne dans RALDABEX.APPS", said);
+    }
+
+    [Fact]
+    public void MinimizedStartAndClosingLeaveTheCompanionInTheTray()
+    {
+        companion = Harness.Ui(() => { var c = new Companion(null, true); c.Show(); return c; });
+        Harness.WaitFor(() => Harness.Ui(() => ((System.Windows.Forms.Timer)Harness.Field(companion, "timer")!).Enabled), "started");
+        // What the X server shows, which under Mono can differ from Visible.
+        bool OnScreen() => Harness.Ui(() => (bool)typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI")!.GetMethod("IsVisible", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)!.Invoke(null, [companion.Handle])!);
+        Assert.False(OnScreen());
+        Harness.Ui(() => Harness.Call(companion, "ShowWindow"));
+        Assert.True(OnScreen());
+        Harness.Ui(companion.Close);
+        Assert.False(OnScreen() || Harness.Ui(() => companion.IsDisposed));
     }
 }

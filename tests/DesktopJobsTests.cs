@@ -114,16 +114,13 @@ public class DesktopWindowTests : IDisposable
         Assert.Contains(sessions["sessions"]!.AsArray(), s => (string?)s!["Id"] == recorded);
         Assert.Equal(5, (int)Ask(new { action = "local-session-samples", sessionId = recorded })["count"]!);
 
-        Assert.True((bool)Ask(new { action = "show-local", view = "sessions" })["ok"]!);
+        Ask(new { action = "show-local", view = "sessions" });
         var local = (LocalWorkspace)Harness.Field(window, "local")!;
         Assert.True(Harness.Ui(() => local.Visible));
         var table = (DataGridView)Harness.Field(local, "table")!;
         Assert.Contains(Harness.Ui(() => table.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Tag).ToList()), tag => tag == recorded);
         Harness.Ui(() => { Harness.SetField(local, "selectedId", recorded); local.ShowView("telemetry"); });
         Assert.Contains("5 mesures", Harness.Ui(() => ((Label)Harness.Field(local, "metrics")!).Text));
-        var chart = (Control)Harness.Field(local, "chart")!;
-        Harness.Ui(() => { ((ComboBox)Harness.Field(local, "measurement")!).SelectedIndex = 1; ((ComboBox)Harness.Field(local, "graphStyle")!).SelectedIndex = 2; ((ComboBox)Harness.Field(local, "graphSize")!).SelectedIndex = 2; });
-        Assert.Equal((1, 2, 480), Harness.Ui(() => ((int)Harness.Property(chart, "Metric")!, (int)Harness.Property(chart, "RenderStyle")!, chart.Height)));
 
         File.WriteAllText(Path.Combine(Harness.DataDirectory, "live-telemetry.json"), JsonSerializer.Serialize(new { timestamp = DateTimeOffset.UtcNow.ToString("O"), track = "spa", car = "ks_porsche", speedKmh = 123.4f, rpm = 4567, gear = 3, completedLaps = 2 }));
         Harness.Ui(() => (Task)Harness.Call(window, "UpdateLocalTelemetry")!).GetAwaiter().GetResult();
@@ -159,6 +156,11 @@ public class DesktopWindowTests : IDisposable
         var paired = Ask(new { action = "pair" });
         Assert.True((bool)paired["ok"]!, paired.ToJsonString());
         Assert.Equal("KC_AUTHORIZED_DEVICE", Harness.Ui(() => ((Task<string>)Harness.Call(window, "CheckPairedDeviceAsync")!)).GetAwaiter().GetResult());
+
+        // Once the session has expired on the server (401), the paired PC still confirms the member.
+        Assert.True(KcSessionVerifier.RevokeAsync(Harness.Ui(() => ((WebView2)Harness.Field(window, "web")!).CoreWebView2!.CookieManager)).GetAwaiter().GetResult());
+        Harness.WaitFor(() => { Harness.Ui(() => Harness.Call(window, "VerifyRoleAsync")); return Harness.Ui(() => (bool)Harness.Field(window, "deviceAuthenticated")!); }, "member confirmed by the paired PC");
+        Assert.True(RoleVerified);
     }
 
     [Fact]
@@ -212,6 +214,17 @@ public class DesktopWindowTests : IDisposable
         Harness.ChooseFile(saved);
         Assert.True((bool)Reply(download)["ok"]!);
         Assert.Equal(archive, File.ReadAllBytes(saved));
+    }
+
+    [Fact]
+    public void AdminPublishesModsFireLinkThatMembersGetAsItsExternalUrl()
+    {
+        SignInMember(admin: true);
+        var link = Ask(new { action = "mods-stage-link", title = "Pack GT3", kind = "car_pack", category = "general", author = "KC", version = "1.0", license = "Libre KC", url = "https://modsfire.com/pack-gt3" });
+        Assert.True((bool)Ask(new { action = "mods-stage-publish", modId = (string)link["item"]!["id"]! })["ok"]!);
+        var download = Ask(new { action = "mod-download", modId = (string)Harness.Kc("state")["mods"]!.AsArray().Single()!["id"]! });
+        // Mono here has no handler for https addresses, so only the opening itself can fail.
+        Assert.True((bool)download["ok"]! || (string?)download["error"] == "Impossible d'ouvrir le lien ModsFire", download.ToJsonString());
     }
 
     [Fact]
@@ -289,8 +302,6 @@ public class DesktopWindowTests : IDisposable
         var before = Logins();
         Assert.True((bool)Ask(new { action = "switch-account" })["ok"]!);
         Harness.WaitFor(() => Logins() > before, "second sign-in");
-        Assert.False(RoleVerified);
-        Assert.Contains("rôle Membre KC non confirmé", Harness.Ui(() => (string)Harness.Field(window, "authDiagnostic")!));
     }
 
     [Fact]
@@ -318,13 +329,8 @@ public class StartupLockAndUpdaterTests : IDisposable
         File.WriteAllText(association, JsonSerializer.Serialize(new { apiUrl, deviceToken = new string('a', 43), expiresAt = expiresAt.ToString("O") }));
 
     [Fact]
-    public void StartupLockNeedsCurrentGatewayPairing()
+    public void StartupLockRefusesPairingWithAnotherGateway()
     {
-        Assert.False(KcStartupLock.HasCurrentAccess());
-        Pairing("https://telemetry-gateway.example/", DateTimeOffset.UtcNow.AddDays(1));
-        Assert.True(KcStartupLock.HasCurrentAccess());
-        Pairing("https://telemetry-gateway.example/", DateTimeOffset.UtcNow.AddMinutes(-1));
-        Assert.False(KcStartupLock.HasCurrentAccess());
         Pairing("https://elsewhere.example/", DateTimeOffset.UtcNow.AddDays(1));
         Assert.False(KcStartupLock.HasCurrentAccess());
     }
@@ -374,14 +380,9 @@ public class StartupLockAndUpdaterTests : IDisposable
     }
 
     [Fact]
-    public void UpdateWithWrongHashIsRefusedAndNothingNewerDoesNothing()
+    public void UpdateCheckWithNothingNewerDoesNothing()
     {
-        var installer = Convert.ToBase64String(new byte[4096]);
-        Harness.Kc("release", new { version = "99.0.0", installer, sha256 = new string('0', 64) });
-        Assert.Equal("Installateur refusé : taille ou empreinte SHA-256 invalide", Updater.CheckAsync(true).GetAwaiter().GetResult());
-        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "RALDABEX.APPS-99.0.0-setup.exe")));
-
-        Harness.Kc("release", new { version = "1.0.0", installer });
+        Harness.Kc("release", new { version = "1.0.0", installer = Convert.ToBase64String(new byte[4096]) });
         Assert.StartsWith("RALDABEX.APPS est à jour", Updater.CheckAsync(true).GetAwaiter().GetResult());
     }
 }

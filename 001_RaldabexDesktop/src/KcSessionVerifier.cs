@@ -40,8 +40,10 @@ internal static class KcSessionVerifier
         {
             using var request = SessionRequest(HttpMethod.Get, cookie);
             using var response = await http.SendAsync(request);
+            // An unknown or expired session (401) leaves the paired-PC proof to decide, like a
+            // missing cookie; only a refused role (403) is a denial.
             if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-                return new KcMemberProof(false, true, "", "Session Discord KC refusée (" + (int)response.StatusCode + ") : reconnecte Discord.");
+                return new KcMemberProof(false, response.StatusCode == HttpStatusCode.Forbidden, "", "Session Discord KC refusée (" + (int)response.StatusCode + ") : reconnecte Discord.");
             if (!response.IsSuccessStatusCode) return new KcMemberProof(false, false, "", "Service KC : HTTP " + (int)response.StatusCode);
             using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             var root = document.RootElement;

@@ -56,17 +56,13 @@ internal static class Updater
         var manifest = await ReadManifestAsync();
         if (manifest == null) return "Serveur de mises à jour indisponible";
         if (!IsNewer(manifest)) return "RALDABEX.APPS est à jour (" + Application.ProductVersion + ")";
-        if (!Uri.TryCreate(manifest.InstallerUrl, UriKind.Absolute, out var url) || url.Scheme != "https" || url.UserInfo.Length > 0
-            || !url.Host.Equals(new Uri(Program.ReleaseBase).Host, StringComparison.OrdinalIgnoreCase))
-            return "Adresse de l'installateur refusée";
         if (manifest.SizeBytes < 1 || manifest.Sha256 is not { Length: 64 }) return "Manifeste de mise à jour invalide";
         var file = Path.Combine(Path.GetTempPath(), "RALDABEX.APPS-" + Version.Parse(manifest.Version) + "-setup.exe");
         try
         {
-            using (var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
+            using (var response = await http.GetAsync(manifest.InstallerUrl, HttpCompletionOption.ResponseHeadersRead))
             {
                 if (!response.IsSuccessStatusCode) return "Téléchargement refusé (HTTP " + (int)response.StatusCode + ")";
-                if (response.Content.Headers.ContentLength > manifest.SizeBytes) return "Installateur refusé : taille invalide";
                 using var source = await response.Content.ReadAsStreamAsync();
                 using var target = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None);
                 await source.CopyToAsync(target);

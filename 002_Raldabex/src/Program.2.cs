@@ -103,10 +103,10 @@ sealed class Companion:Form{
    // The busy flag keeps async sync passes from overlapping across timer ticks.
    if(busy)return;busy=true;try{await SyncTick();}catch(Exception ex){syncNote="Synchronisation KC en attente : "+ex.GetType().Name;}finally{busy=false;}};
   Shown+=async(_,_)=>{_=ListenForLinks(pipeCts.Token);
-   if(startMinimized){Hide();ShowInTaskbar=false;}
+   if(startMinimized){ShowInTaskbar=false;Hide();}
    // The DASH and HUD launch arguments wait for an access check first. If access is refused, the
    // main window is shown instead.
-   if(initialLink=="DASH"||initialLink=="HUD"){await VerifyMemberAccess();if(AccessAllowed){if(initialLink=="HUD")OpenHudOnly();else OpenDashboard();Hide();ShowInTaskbar=false;}else ShowWindow();}
+   if(initialLink=="DASH"||initialLink=="HUD"){await VerifyMemberAccess();if(AccessAllowed){if(initialLink=="HUD")OpenHudOnly();else OpenDashboard();ShowInTaskbar=false;Hide();}else ShowWindow();}
    else if(initialLink!=null&&initialLink!="SHOW")await AcceptLink(initialLink);
    timer.Start();};}
  void OpenDesktop(){
@@ -123,7 +123,7 @@ sealed class Companion:Form{
  /// Closing the window by the user hides it to the tray. The app exits only when allowClose is set,
  /// either from the menu or by the update pipe command.
  /// </summary>
- protected override void OnFormClosing(FormClosingEventArgs e){if(!allowClose&&e.CloseReason==CloseReason.UserClosing){e.Cancel=true;Hide();ShowInTaskbar=false;return;}base.OnFormClosing(e);}
+ protected override void OnFormClosing(FormClosingEventArgs e){if(!allowClose&&e.CloseReason==CloseReason.UserClosing){e.Cancel=true;ShowInTaskbar=false;Hide();return;}base.OnFormClosing(e);}
  /// <summary>
  /// Only one pipe instance exists at a time, and each connection carries one line. Lines longer
  /// than 300 characters are dropped. Handling is marshalled to the UI thread through BeginInvoke,

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -32,8 +33,8 @@ internal static class Program
                 pipe.Connect(2500);
                 using var writer = new StreamWriter(pipe, Encoding.UTF8) { AutoFlush = true };
                 // With no argument the running copy is sent "SHOW" so it still gets a line to act
-                // on.
-                writer.WriteLine(args.FirstOrDefault() ?? "SHOW");
+                // on; "--minimized" is skipped, as the constructor skips it.
+                writer.WriteLine(args.FirstOrDefault(a => a != "--minimized") ?? "SHOW");
             }
             catch
             {
@@ -59,5 +60,38 @@ internal static class Program
             MessageBox.Show("Impossible de demarrer le compagnon. Consulte %LOCALAPPDATA%\\BravaVo\\Raldabex\\logs\\compagnon-demarrage.log\n" + ex.GetType().Name + " : " + ex.Message,
                 "RALDABEX.APPS — Demarrage", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
+    }
+}
+
+/// <summary>
+/// The single-instance check: the named mutex on Windows. Mono keeps a named mutex inside its own
+/// process, so elsewhere an exclusive flock on a lock file in the data folder stands for it.
+/// </summary>
+internal sealed class Mutex : IDisposable
+{
+    private readonly System.Threading.Mutex? named;
+    private readonly FileStream? lockFile;
+
+    public Mutex(bool initiallyOwned, string name, out bool createdNew)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+        {
+            named = new System.Threading.Mutex(initiallyOwned, name, out createdNew);
+            return;
+        }
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BravaVo", "Raldabex");
+        Directory.CreateDirectory(dir);
+        lockFile = new FileStream(Path.Combine(dir, "companion.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        // LOCK_EX | LOCK_NB: fails at once while another process holds the lock.
+        createdNew = flock((int)lockFile.SafeFileHandle.DangerousGetHandle(), 2 | 4) == 0;
+    }
+
+    [DllImport("libc")]
+    private static extern int flock(int fd, int operation);
+
+    public void Dispose()
+    {
+        named?.Dispose();
+        lockFile?.Dispose();
     }
 }

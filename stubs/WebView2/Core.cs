@@ -14,19 +14,13 @@ namespace Microsoft.Web.WebView2.Core
         internal readonly CookieContainer Jar = new();
         internal readonly HttpClient Http;
 
-        private CoreWebView2Environment(string userDataFolder)
-        {
-            UserDataFolder = userDataFolder;
+        private CoreWebView2Environment() =>
             Http = new HttpClient(new HttpClientHandler { CookieContainer = Jar, AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
-        }
-
-        public string UserDataFolder { get; }
 
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
         {
-            var folder = userDataFolder ?? Path.Combine(AppContext.BaseDirectory, "WebView2Data");
-            Directory.CreateDirectory(folder);
-            return Task.FromResult(new CoreWebView2Environment(folder));
+            Directory.CreateDirectory(userDataFolder ?? Path.Combine(AppContext.BaseDirectory, "WebView2Data"));
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -46,7 +40,6 @@ namespace Microsoft.Web.WebView2.Core
         public string Name => Inner.Name;
         public string Value => Inner.Value;
         public string Domain => Inner.Domain;
-        public string Path => Inner.Path;
     }
 
     public sealed class CoreWebView2CookieManager
@@ -63,9 +56,8 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(string uri, bool redirected) { Uri = uri; IsRedirected = redirected; }
+        internal CoreWebView2NavigationStartingEventArgs(string uri) => Uri = uri;
         public string Uri { get; }
-        public bool IsRedirected { get; }
         public bool Cancel { get; set; }
     }
 
@@ -94,6 +86,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         private readonly Dictionary<string, string> folders = new(StringComparer.OrdinalIgnoreCase);
         private readonly List<string> posted = [];
+        private int documentScripts;
 
         internal CoreWebView2(CoreWebView2Environment environment)
         {
@@ -114,15 +107,12 @@ namespace Microsoft.Web.WebView2.Core
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) =>
             folders[hostName] = folderPath;
 
-        public void Navigate(string uri) => PendingNavigation = LoadAsync(uri, false, 0);
+        public void Navigate(string uri) => PendingNavigation = LoadAsync(uri, 0);
 
         public void Reload() => Navigate(Source);
 
-        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
-        {
-            DocumentCreatedScripts.Add(javaScript);
-            return Task.FromResult(DocumentCreatedScripts.Count.ToString());
-        }
+        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) =>
+            Task.FromResult((++documentScripts).ToString());
 
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
@@ -135,9 +125,9 @@ namespace Microsoft.Web.WebView2.Core
             lock (posted) posted.Add(webMessageAsJson);
         }
 
-        private async Task LoadAsync(string uri, bool redirected, int depth)
+        private async Task LoadAsync(string uri, int depth)
         {
-            var starting = new CoreWebView2NavigationStartingEventArgs(uri, redirected);
+            var starting = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, starting);
             if (starting.Cancel) return;
             int status = 0;
@@ -146,7 +136,7 @@ namespace Microsoft.Web.WebView2.Core
             else if (target?.Scheme == "https" && folders.TryGetValue(target.Host, out var folder))
             {
                 var file = Path.GetFullPath(Path.Combine(folder, Uri.UnescapeDataString(target.AbsolutePath).TrimStart('/')));
-                if (file.StartsWith(Path.GetFullPath(folder), StringComparison.Ordinal) && File.Exists(file)) { DocumentText = File.ReadAllText(file); status = 200; }
+                if (file.StartsWith(Path.GetFullPath(folder), StringComparison.Ordinal) && File.Exists(file)) status = 200;
                 else status = 404;
             }
             else if (target?.Scheme == "https")
@@ -157,10 +147,9 @@ namespace Microsoft.Web.WebView2.Core
                     status = (int)response.StatusCode;
                     if (status is >= 300 and < 400 && response.Headers.Location is { } location && depth < 10)
                     {
-                        await LoadAsync(new Uri(target, location).AbsoluteUri, true, depth + 1);
+                        await LoadAsync(new Uri(target, location).AbsoluteUri, depth + 1);
                         return;
                     }
-                    DocumentText = await response.Content.ReadAsStringAsync();
                 }
                 catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { status = 0; }
             }
@@ -170,19 +159,10 @@ namespace Microsoft.Web.WebView2.Core
 
         // Page side, for tests and tries: what a page would see or do.
         public Task PendingNavigation { get; private set; } = Task.CompletedTask;
-        public string DocumentText { get; private set; } = "";
-        public List<string> DocumentCreatedScripts { get; } = [];
         public List<string> ExecutedScripts { get; } = [];
         public IReadOnlyList<string> PostedMessages { get { lock (posted) return posted.ToArray(); } }
 
         public void PostMessageAsPage(string webMessageAsJson) =>
             WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, webMessageAsJson));
-
-        public CoreWebView2NewWindowRequestedEventArgs RequestNewWindowAsPage(string uri)
-        {
-            var args = new CoreWebView2NewWindowRequestedEventArgs(uri);
-            NewWindowRequested?.Invoke(this, args);
-            return args;
-        }
     }
 }

@@ -13,8 +13,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();
 // The KC host names point at this machine through /etc/hosts (setup.sh); the certificate is the one
 // setup.sh made for them under its local CA.
-builder.WebHost.ConfigureKestrel(k => k.Listen(System.Net.IPAddress.Parse(Environment.GetEnvironmentVariable("KC_STUB_ADDRESS") ?? "127.0.0.1"),
-    int.Parse(Environment.GetEnvironmentVariable("KC_STUB_PORT") ?? "443"), l => l.UseHttps(Environment.GetEnvironmentVariable("KC_STUB_CERT") ?? "/var/lib/raldabex-kc-stub/server.pfx", "")));
+builder.WebHost.ConfigureKestrel(k => k.Listen(System.Net.IPAddress.Loopback, 443, l => l.UseHttps(Environment.GetEnvironmentVariable("KC_STUB_CERT") ?? "/var/lib/raldabex-kc-stub/server.pfx", "")));
 var app = builder.Build();
 
 var members = new ConcurrentDictionary<string, Member>();          // discordId -> member
@@ -49,7 +48,7 @@ Device? BearerDevice(HttpContext c)
 JsonObject Proof(Member m) => new()
 {
     ["authorized"] = m.Role, ["roleVerified"] = m.Role, ["requiredRoleId"] = m.Role ? RoleId : null,
-    ["discordId"] = m.DiscordId, ["displayName"] = m.Name, ["steamLinked"] = m.Steam
+    ["discordId"] = m.DiscordId, ["displayName"] = m.Name
 };
 IResult Json(JsonNode node, int status = 200) => Results.Text(node.ToJsonString(), "application/json", statusCode: status);
 IResult Error(string text, int status) => Json(new JsonObject { ["ok"] = false, ["error"] = text }, status);
@@ -140,9 +139,7 @@ async Task<IResult> MembersApi(HttpContext c, string path)
     var member = SessionMember(c);
     if (parts is ["auth", "steam"])
     {
-        if (member == null) return Results.Redirect("https://portal.example/?login=refused");
-        member.Steam = true;
-        return Results.Redirect("https://portal.example/?login=steam");
+        return Results.Redirect("https://portal.example/?login=" + (member == null ? "refused" : "steam"));
     }
     if (parts is ["api", "public", "kc-mod", var name])
         return drafts.Values.FirstOrDefault(x => x.DownloadName == name) is { File: not null } mod ? Results.Bytes(mod.File, "application/octet-stream") : Results.NotFound();
@@ -182,7 +179,7 @@ async Task<IResult> MembersApi(HttpContext c, string path)
             Keep("challenge:" + challengeId, challenge);
             return Json(new JsonObject { ["id"] = challengeId });
         case ["api", "member", "pilots", "challenges", var respondId, "respond"]:
-            if (!received.ContainsKey("challenge:" + respondId)) return Error("Défi inconnu", 404);
+            if (!received.ContainsKey("challenge:" + respondId)) return Error("Défi inconnu", 400);
             Keep("challenge-response:" + respondId, await Body(c));
             return Json(new JsonObject { ["ok"] = true });
         case ["api", "member", "mods", "admin", "status"]:
@@ -199,7 +196,8 @@ async Task<IResult> ModAdmin(HttpContext c, string[] parts)
     {
         case ["link"] or ["upload", "init"]:
             var meta = await Body(c);
-            var draft = new Draft(Guid.NewGuid().ToString("D")) { Meta = meta, Url = (string?)meta["url"], FileName = (string?)meta["filename"], Size = (long?)meta["size"] ?? 0 };
+            // A link is published as soon as it is registered; an upload waits for "publish".
+            var draft = new Draft(Guid.NewGuid().ToString("D")) { Meta = meta, Url = (string?)meta["url"], FileName = (string?)meta["filename"], Size = (long?)meta["size"] ?? 0, Published = parts[0] == "link" };
             drafts[draft.Id] = draft;
             return Json(new JsonObject { ["id"] = draft.Id });
         case ["upload", var id, "part", var number] when drafts.TryGetValue(id, out var upload):
@@ -218,12 +216,12 @@ async Task<IResult> ModAdmin(HttpContext c, string[] parts)
             ready.Published = true;
             return Json(new JsonObject { ["id"] = ready.Id, ["published"] = true });
         case [var id] when c.Request.Method == "DELETE":
-            return drafts.TryRemove(id, out _) ? Json(new JsonObject { ["ok"] = true }) : Error("Mod inconnu", 404);
+            return drafts.TryRemove(id, out _) ? Json(new JsonObject { ["ok"] = true }) : Error("Mod inconnu", 400);
         case [var id, "classify"] when drafts.TryGetValue(id, out var classified):
             classified.Meta["category"] = (await Body(c))["category"]?.DeepClone();
             return Json(new JsonObject { ["ok"] = true });
     }
-    return Error("Brouillon inconnu", 404);
+    return Error("Brouillon inconnu", 400);
 }
 
 // Joins the parts once every listed etag matches and the total is the declared size.
@@ -276,9 +274,8 @@ async Task<IResult> Control(HttpContext c, string path)
             ["telemetry"] = new JsonObject(telemetry.Select(x => KeyValuePair.Create(x.Key, (JsonNode?)x.Value.DeepClone()))),
             ["presence"] = new JsonObject(presence.Select(x => KeyValuePair.Create(x.Key, (JsonNode?)x.Value))),
             ["devices"] = new JsonArray(devices.Values.Select(d => (JsonNode)new JsonObject { ["discordId"] = d.DiscordId, ["revoked"] = d.Revoked }).ToArray()),
-            ["sessions"] = sessions.Count,
-            ["mods"] = new JsonArray(drafts.Values.Select(d => (JsonNode)new JsonObject { ["id"] = d.Id, ["published"] = d.Published, ["size"] = d.File?.Length ?? 0, ["preview"] = d.Preview?.Length ?? 0, ["url"] = d.Url }).ToArray()),
-            ["photos"] = new JsonArray(photos.Values.Select(d => (JsonNode)new JsonObject { ["id"] = d.Id, ["published"] = d.Published, ["size"] = d.File?.Length ?? 0 }).ToArray())
+            ["mods"] = new JsonArray(drafts.Values.Select(d => (JsonNode)new JsonObject { ["id"] = d.Id, ["published"] = d.Published, ["size"] = d.File?.Length ?? 0, ["preview"] = d.Preview?.Length ?? 0 }).ToArray()),
+            ["photos"] = new JsonArray(photos.Values.Select(d => (JsonNode)new JsonObject { ["published"] = d.Published, ["size"] = d.File?.Length ?? 0 }).ToArray())
         });
     var body = await Body(c);
     var discordId = (string?)body["discordId"] ?? "";
@@ -333,7 +330,6 @@ sealed class Member(string discordId, string name)
     public string Name { get; set; } = name;
     public bool Role { get; set; }
     public bool Admin { get; set; }
-    public bool Steam { get; set; }
 }
 
 sealed record Device(string Token, string DiscordId, DateTimeOffset ExpiresAt)
