@@ -19,9 +19,9 @@ public class CompanionPairingTests : IDisposable
         File.Delete(association);
     }
 
-    private Companion Start(string? link)
+    private Companion Start(string? link, bool minimized = false)
     {
-        companion = Harness.Ui(() => { var c = new Companion(link); c.Show(); return c; });
+        companion = Harness.Ui(() => { var c = new Companion(link, minimized); c.Show(); return c; });
         return companion;
     }
 
@@ -133,7 +133,7 @@ public class CompanionPairingTests : IDisposable
     [Fact]
     public void MinimizedStartAndClosingLeaveTheCompanionInTheTray()
     {
-        companion = Harness.Ui(() => { var c = new Companion(null, true); c.Show(); return c; });
+        var companion = Start(null, minimized: true);
         Harness.WaitFor(() => Harness.Ui(() => ((System.Windows.Forms.Timer)Harness.Field(companion, "timer")!).Enabled), "started");
         // What the X server shows, which under Mono can differ from Visible.
         bool OnScreen() => Harness.Ui(() => (bool)typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI")!.GetMethod("IsVisible", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)!.Invoke(null, [companion.Handle])!);
