@@ -107,6 +107,11 @@ public class CompanionDisplayTests : IDisposable
         Click(dashboard, "alwaysTop");
         Assert.True(Harness.Ui(() => dashboard.TopMost));
 
+        // A screen listed at start-up and unplugged since: full screen takes the last screen left.
+        Harness.Ui(() => { var monitors = (ComboBox)Harness.Field(dashboard, "monitors")!; monitors.SelectedIndex = monitors.Items.Add("Ecran 9"); });
+        Harness.Ui(() => Harness.Call(dashboard, "OnKeyDown", new KeyEventArgs(Keys.F11)));
+        Assert.Equal(Screen.AllScreens.Last().Bounds, Harness.Ui(() => dashboard.Bounds));
+
         Click(dashboard, "layout");
         Assert.True(canvas.Compact);
         Assert.Equal(new Size(700, 335), Harness.Ui(() => dashboard.ClientSize));

@@ -131,6 +131,10 @@ public class DesktopWindowTests : IDisposable
         var status = Ask(new { action = "status" });
         Assert.Equal(2, (int)status["telemetry"]!["lap"]!);
         Assert.Equal((true, 42), ((bool)status["capture"]!["gameRunning"]!, (int)status["capture"]!["currentSamples"]!));
+        // A fractional rpm is not shown, and the previous reading stays.
+        File.WriteAllText(Path.Combine(Harness.DataDirectory, "live-telemetry.json"), JsonSerializer.Serialize(new { timestamp = DateTimeOffset.UtcNow.ToString("O"), speedKmh = 130f, rpm = 4600.5 }));
+        Harness.Ui(() => (Task)Harness.Call(window, "UpdateLocalTelemetry")!).GetAwaiter().GetResult();
+        Assert.Equal("AC LIVE : 123 km/h · 4567 rpm", Harness.Ui(() => ((Label)Harness.Field(window, "live")!).Text));
 
         var logout = Ask(new { action = "logout" });
         Assert.True((bool)logout["remoteRevoked"]!);
@@ -220,8 +224,18 @@ public class DesktopWindowTests : IDisposable
     public void AdminPublishesModsFireLinkThatMembersGetAsItsExternalUrl()
     {
         SignInMember(admin: true);
-        var link = Ask(new { action = "mods-stage-link", title = "Pack GT3", kind = "car_pack", category = "general", author = "KC", version = "1.0", license = "Libre KC", url = "https://modsfire.com/pack-gt3" });
+        var request = new { action = "mods-stage-link", title = "Pack GT3", kind = "car_pack", category = "general", author = "KC", version = "1.0", license = "Libre KC", url = "https://modsfire.com/pack-gt3" };
+        var link = Ask(request);
         Assert.True((bool)Ask(new { action = "mods-stage-publish", modId = (string)link["item"]!["id"]! })["ok"]!);
+
+        // An unreadable catalog refuses the next link instead of being replaced by it.
+        var catalog = Path.Combine(Harness.DataDirectory, "mods-to-publish", "catalog.json");
+        var good = File.ReadAllText(catalog);
+        File.WriteAllText(catalog, good + "x");
+        var refused = Ask(request);
+        var kept = File.ReadAllText(catalog);
+        File.WriteAllText(catalog, good);
+        Assert.Equal((false, good + "x"), ((bool)refused["ok"]!, kept));
         var download = Ask(new { action = "mod-download", modId = (string)Harness.Kc("state")["mods"]!.AsArray().Single()!["id"]! });
         // Mono here has no handler for https addresses, so only the opening itself can fail.
         Assert.True((bool)download["ok"]! || (string?)download["error"] == "Impossible d'ouvrir le lien ModsFire", download.ToJsonString());

@@ -84,6 +84,11 @@ internal sealed partial class MainWindow : Form
             // a string.
             live.Text = "AC : relecture...";
         }
+        catch (FormatException)
+        {
+            // GetSingle and GetInt32 throw this for a number they cannot hold, such as a fractional
+            // or oversized rpm; like an out-of-range reading, it leaves the previous text.
+        }
         finally { updatingLive = false; }
     }
 

@@ -16,17 +16,18 @@ internal sealed partial class MainWindow : Form
     {
         try
         {
-            // A missing or oversized catalog reads as empty, as does an IO, access or JSON error.
-            // Callers that add a row and save would then replace the file with that single row.
-            if (!File.Exists(ModStageCatalog) || new FileInfo(ModStageCatalog).Length > 1_000_000)
+            // A missing catalog reads as empty. An oversized or unreadable one throws an IOException,
+            // so callers that add a row and save never replace it with that single row.
+            if (!File.Exists(ModStageCatalog))
                 return [];
+            if (new FileInfo(ModStageCatalog).Length > 1_000_000) throw new IOException("Catalogue des mods trop volumineux.");
             // Rows with a bad id or metadata, or an unknown source, are dropped silently. At most
             // 1,000 rows are kept.
             return [.. (JsonSerializer.Deserialize<List<LocalModDraft>>(File.ReadAllText(ModStageCatalog)) ?? [])
                 .Where(x => Guid.TryParse(x.id, out _) && ValidModMeta(x) && x.source is "file" or "modsfire")
                 .Take(1_000)];
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return []; }
+        catch (JsonException ex) { throw new IOException("Catalogue des mods illisible.", ex); }
     }
     private void SaveStageCatalog(List<LocalModDraft> rows)
     {
@@ -109,7 +110,7 @@ internal sealed partial class MainWindow : Form
     private object StageBegin(JsonElement req)
     {
         var name = SafeModName(ModField(req, "filename", 150));
-        var size = req.TryGetProperty("size", out var value) && value.TryGetInt64(out var parsed) ? parsed : 0;
+        var size = req.TryGetProperty("size", out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var parsed) ? parsed : 0;
         if (!IsModArchive(name) || size < 1 || size > ModMaxBytes) return new { ok = false, error = "Archive ZIP, 7Z ou RAR (2 Go max) requise." };
         var item = NewStage(req, "file", name, size);
         if (!ValidModMeta(item)) return new { ok = false, error = "Métadonnées du mod incomplètes." };

@@ -143,8 +143,8 @@ namespace Raldabex.Desktop
         private static object ModMetadata(JsonElement m,bool withFile=false)
         {
             var d=new System.Collections.Generic.Dictionary<string,object?>{["title"]=ModField(m,"title",120),["kind"]=ModField(m,"kind",25),["category"]=ModField(m,"category",30),["description"]=ModField(m,"description",1600),["author"]=ModField(m,"author",120),["version"]=ModField(m,"version",40),["license"]=ModField(m,"license",120)};
-            // Size falls back to 0 when it is missing or is not an Int64.
-            if(withFile){d["filename"]=ModField(m,"filename",150);d["size"]=m.TryGetProperty("size",out var sz)&&sz.TryGetInt64(out var n)?n:0L;}
+            // Size falls back to 0 when it is missing, is not a number or is not an Int64.
+            if(withFile){d["filename"]=ModField(m,"filename",150);d["size"]=m.TryGetProperty("size",out var sz)&&sz.ValueKind==JsonValueKind.Number&&sz.TryGetInt64(out var n)?n:0L;}
             return d;
         }
         async Task<object> HandleModDownloadAsync(JsonElement input)

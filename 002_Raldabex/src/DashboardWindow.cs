@@ -293,9 +293,9 @@ sealed class DashboardWindow : Form
             // back on exit.
             TopMost = true;
             toolbar.Visible = false;
-            // With no monitor selected (-1) the first screen is used. An index past the current
-            // screen count is not checked here.
-            var index = monitors.SelectedIndex >= 0 ? monitors.SelectedIndex : 0;
+            // With no monitor selected (-1) the first screen is used, and an index past the current
+            // screen count (a screen unplugged since start-up) takes the last one.
+            var index = Math.Clamp(monitors.SelectedIndex, 0, Screen.AllScreens.Length - 1);
             Bounds = Screen.AllScreens[index].Bounds;
             fullscreen.Text = "QUITTER PLEIN ECRAN  ESC";
         }

@@ -222,7 +222,7 @@ internal sealed class KcOverlayWindow : Form
         if (!edit || e.Button != MouseButtons.Left) return;
         // This is the hit area of the "FERMER HUD" card drawn in OnPaint (Width-151, y 12..55). It
         // is checked before widget hits, so a widget under the card cannot be dragged there.
-        if (e.X >= Width - 151 && e.Y >= 12 && e.Y <= 64) { Close(); return; }
+        if (e.X >= Width - 151 && e.Y >= 12 && e.Y <= 55) { Close(); return; }
         // LastOrDefault picks the widget painted last, which is the topmost, when widgets overlap.
         // OnPaint draws in list order.
         var widget = items.LastOrDefault(i => i.Visible && BoundsOf(i).Contains(e.Location));

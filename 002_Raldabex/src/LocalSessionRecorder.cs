@@ -67,7 +67,7 @@ internal sealed class LocalSessionRecorder
         {
             // Increases of 1000 or more are treated as bogus and ignored; a damage event also
             // needs movement and 1.5 s since the last one.
-            if (previousDamage >= 0) { var increase = frame.DamageTotal - previousDamage; if (increase > 0 && increase < 1000) current.DamageIncrease += increase; if (increase >= 1.5f && frame.SpeedKmh > 5 && now - lastDamageEvent > TimeSpan.FromSeconds(1.5)) { current.DamageEvents++; lapDamageEvents++; lastDamageEvent = now; } }
+            if (previousDamage >= 0) { var increase = frame.DamageTotal - previousDamage; if (increase > 0 && increase < 1000) current.DamageIncrease += increase; if (increase >= 1.5f && increase < 1000 && frame.SpeedKmh > 5 && now - lastDamageEvent > TimeSpan.FromSeconds(1.5)) { current.DamageEvents++; lapDamageEvents++; lastDamageEvent = now; } }
             previousDamage = frame.DamageTotal;
         }
         // Only a counter step of exactly one is a lap, so a jump of several laps records nothing.

@@ -215,7 +215,7 @@ status.Text=AccessAllowed?"PC associé et rôle Membre KC confirmé. Dashboard l
      using var request=new HttpRequestMessage(HttpMethod.Post,"https://telemetry-gateway.example/api/device/local-sessions");
      request.Content=JsonContent.Create(new{sessions});request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",pairing.deviceToken);
      using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(30));
-     using var response=await http.SendAsync(request,timeout.Token).ConfigureAwait(false);
+     using var response=await http.SendAsync(request,timeout.Token);
      if(!response.IsSuccessStatusCode){syncNote="Historique Android : erreur HTTP "+(int)response.StatusCode;return;}
      var answer=await response.Content.ReadFromJsonAsync<JsonElement>(timeout.Token);
      // Markers are recorded only when the server confirms ok and a count equal to the number of
@@ -301,7 +301,7 @@ status.Text=AccessAllowed?"PC associé et rôle Membre KC confirmé. Dashboard l
      request.Content=JsonContent.Create(new{sessionId=record.Id,totalSamples=prepared.TotalSamples,points=prepared.Points});
      request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",pairing.deviceToken);
      using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(30));
-     using var response=await http.SendAsync(request,timeout.Token).ConfigureAwait(false);
+     using var response=await http.SendAsync(request,timeout.Token);
      if(!response.IsSuccessStatusCode){syncNote="Courbes Android : HTTP "+(int)response.StatusCode;break;}
      var answer=await response.Content.ReadFromJsonAsync<JsonElement>(timeout.Token);
      if(!answer.TryGetProperty("ok",out var ok)||ok.ValueKind!=JsonValueKind.True||!answer.TryGetProperty("count",out var saved)||saved.GetInt32()<2)break;
