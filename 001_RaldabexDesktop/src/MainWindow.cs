@@ -1,381 +1,484 @@
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+using System.Drawing;
+using System.Net;
+using System.Net.Http.Headers;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Raldabex.Desktop;
 
 internal sealed partial class MainWindow : Form
 {
-    /// <summary>
-    /// Lengths count null as 0, so a null title, author, version or license fails. A "server_"
-    /// category is only allowed for car_pack or track kinds.
-    /// </summary>
-    private static bool ValidModMeta(LocalModDraft x) =>
-        (x.title?.Length ?? 0) is >= 3 and <= 120 && (x.description?.Length ?? 0) <= 1600 && (x.author?.Length ?? 0) is > 0 and <= 120 &&
-        (x.version?.Length ?? 0) is > 0 and <= 40 && (x.license?.Length ?? 0) is > 0 and <= 120 && ModKinds.Contains(x.kind) &&
-        ModSections.Contains(x.category) && (!x.category.StartsWith("server_", StringComparison.Ordinal) || x.kind is "car_pack" or "track");
-    private List<LocalModDraft> ReadStageCatalog()
+    internal MainWindow()
     {
-        try
+        local = new LocalWorkspace(() => ShowOfficial("sessions"));
+        roleVerified = false;
+        Text = "RALDABEX.APPS — FENLERO CARTEL";
+        MinimumSize = new Size(900, 600);
+        ClientSize = new Size(1250, 830);
+        StartPosition = FormStartPosition.Manual;
+        Rectangle workingArea = Screen.FromPoint(Cursor.Position).WorkingArea;
+        // The initial 1250x830 window is centred on the screen under the cursor and clamped to its
+        // working area, e.g. 1250 wide on a 1000 wide area gives offset 0 and width 1000.
+        windowedBounds = new Rectangle(
+            workingArea.Left + Math.Max(0, (workingArea.Width - 1250) / 2),
+            workingArea.Top + Math.Max(0, (workingArea.Height - 830) / 2),
+            Math.Min(1250, workingArea.Width),
+            Math.Min(830, workingArea.Height));
+        Bounds = windowedBounds;
+        KeyPreview = true;
+        KeyDown += delegate(object? _, KeyEventArgs e)
         {
-            // A missing catalog reads as empty. An oversized or unreadable one throws an IOException,
-            // so callers that add a row and save never replace it with that single row.
-            if (!File.Exists(ModStageCatalog))
-                return [];
-            if (new FileInfo(ModStageCatalog).Length > 1_000_000) throw new IOException("Catalogue des mods trop volumineux.");
-            // Rows with a bad id or metadata, or an unknown source, are dropped silently. At most
-            // 1,000 rows are kept.
-            return [.. (JsonSerializer.Deserialize<List<LocalModDraft>>(File.ReadAllText(ModStageCatalog)) ?? [])
-                .Where(x => Guid.TryParse(x.id, out _) && ValidModMeta(x) && x.source is "file" or "modsfire")
-                .Take(1_000)];
-        }
-        catch (JsonException ex) { throw new IOException("Catalogue des mods illisible.", ex); }
-    }
-    private void SaveStageCatalog(List<LocalModDraft> rows)
-    {
-        Directory.CreateDirectory(ModStageDirectory);
-        // The catalog is written to a side file and then moved over the old one. An interrupted
-        // write leaves the previous catalog readable.
-        var temporary = ModStageCatalog + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(rows));
-        File.Move(temporary, ModStageCatalog, overwrite: true);
-    }
-    /// <summary>
-    /// The staged name is the id plus the original extension in lower case, so the user's file name
-    /// never becomes part of the path.
-    /// </summary>
-    private static string StageFileName(LocalModDraft item) => item.id + Path.GetExtension(item.filename).ToLowerInvariant();
-    private string StagePath(LocalModDraft item) => Path.Combine(ModStageDirectory, StageFileName(item));
-    private string StagePreviewPath(LocalModDraft item) => Path.Combine(ModStageDirectory, "previews", item.id + "." + item.previewExt);
-    /// <summary>
-    /// The query carries the file's last write time in ticks, so replacing the preview changes the
-    /// URL.
-    /// </summary>
-    private string? StagePreviewUrl(LocalModDraft item) =>
-        item.previewExt is "png" or "jpg" or "webp" && File.Exists(StagePreviewPath(item))
-            ? "https://raldabex-media.local/mods-to-publish/previews/" + item.id + "." + item.previewExt + "?v=" +
-              File.GetLastWriteTimeUtc(StagePreviewPath(item)).Ticks
-            : null;
-    private object StageList() => new
-    {
-        ok = true,
-        items = ReadStageCatalog().Select(x => new
-        {
-            id = x.id, title = x.title, kind = x.kind, author = x.author, version = x.version, category = x.category,
-            source = x.source, filename = x.filename, size = x.size, status = x.status, url = x.url,
-            previewPublished = x.previewPublished, previewUrl = StagePreviewUrl(x)
-        }).ToList()
-    };
-    /// <summary>
-    /// The kind is taken from the leading bytes, not from the file name. The result is null when no
-    /// signature matches.
-    /// </summary>
-    private static string? DetectPreviewExt(byte[] bytes) =>
-        bytes.Length >= 8 && bytes.AsSpan(0, 8).SequenceEqual(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }) ? "png" :
-        bytes.Length >= 3 && bytes[0] == 255 && bytes[1] == 216 && bytes[2] == 255 ? "jpg" :
-        bytes.Length >= 12 && System.Text.Encoding.ASCII.GetString(bytes, 0, 4) == "RIFF" &&
-            System.Text.Encoding.ASCII.GetString(bytes, 8, 4) == "WEBP" ? "webp" : null;
-    private object StageLink(JsonElement req)
-    {
-        var item = NewStage(req, "modsfire", "", 0);
-        if (!ValidModMeta(item)) return new { ok = false, error = "Renseigne le nom, l'auteur, la version et les droits de distribution." };
-        if (!ValidModLink(item.url)) return new { ok = false, error = "Un lien HTTPS ModsFire valide est nécessaire." };
-        try { var rows = ReadStageCatalog(); rows.Add(item); SaveStageCatalog(rows); return new { ok = true, item }; }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return new { ok = false, error = "Impossible d'enregistrer le lien sur ce PC." }; }
-    }
-    private async Task<object> StagePickFileAsync(JsonElement req)
-    {
-        using var dialog = new OpenFileDialog { Title = "Ajouter une archive KC", Filter = "Archives (*.zip;*.7z;*.rar)|*.zip;*.7z;*.rar", Multiselect = false, CheckFileExists = true };
-        if (dialog.ShowDialog(this) != DialogResult.OK) return new { ok = false, error = "Sélection annulée." };
-        var name = SafeModName(Path.GetFileName(dialog.FileName));
-        var info = new FileInfo(dialog.FileName);
-        if (!IsModArchive(name) || info.Length < 1 || info.Length > ModMaxBytes) return new { ok = false, error = "Archive ZIP, 7Z ou RAR (maximum 2 Go) requise." };
-        var item = NewStage(req, "file", name, info.Length);
-        if (!ValidModMeta(item)) return new { ok = false, error = "Indique un nom, un auteur, une version et les droits de distribution." };
-        try
-        {
-            Directory.CreateDirectory(ModStageDirectory);
-            // The copy also uses CreateNew. If it fails, the catch deletes the partial copy, and
-            // the catalog is only updated after a full copy.
-            using (var input = new FileStream(dialog.FileName, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true))
-            using (var output = new FileStream(StagePath(item), FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true))
-                await input.CopyToAsync(output);
-            var rows = ReadStageCatalog(); rows.Add(item); SaveStageCatalog(rows);
-            return new { ok = true, item };
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            try { File.Delete(StagePath(item)); } catch (IOException) { }
-            return new { ok = false, error = "Impossible de copier l'archive dans la banque locale." };
-        }
-    }
-    private object StageBegin(JsonElement req)
-    {
-        var name = SafeModName(ModField(req, "filename", 150));
-        var size = req.TryGetProperty("size", out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var parsed) ? parsed : 0;
-        if (!IsModArchive(name) || size < 1 || size > ModMaxBytes) return new { ok = false, error = "Archive ZIP, 7Z ou RAR (2 Go max) requise." };
-        var item = NewStage(req, "file", name, size);
-        if (!ValidModMeta(item)) return new { ok = false, error = "Métadonnées du mod incomplètes." };
-        try
-        {
-            Directory.CreateDirectory(ModStageDirectory);
-            var temp = Path.Combine(ModStageDirectory, item.id + ".partial");
-            // The empty file is created with CreateNew, so an id that already exists fails here
-            // instead of being reused.
-            new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None).Dispose();
-            pendingModFiles.Add(item.id, new PendingModFile { mod = item, written = 0, tempPath = temp });
-            return new { ok = true, uploadId = item.id };
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return new { ok = false, error = "Impossible de préparer l'archive locale." }; }
-    }
-    private async Task<object> StageChunkAsync(JsonElement req)
-    {
-        var id = ModField(req, "uploadId", 36);
-        if (!pendingModFiles.TryGetValue(id, out var pending)) return new { ok = false, error = "Dépôt interrompu. Recommence." };
-        var offset = req.TryGetProperty("offset", out var o) && o.TryGetInt64(out var parsed) ? parsed : -1;
-        var encoded = ModField(req, "encoded", 1_400_000);
-        // Chunks must arrive strictly in order. The offset must equal the bytes written so far, so
-        // a repeated or skipped chunk is rejected without touching the file.
-        if (offset != pending.written || encoded.Length is < 1 or > 1_400_000) return new { ok = false, error = "Segment d'archive invalide." };
-        try
-        {
-            var bytes = Convert.FromBase64String(encoded);
-            // The running total may never pass the size declared in StageBegin. Together with the
-            // check in StageFinish, this means the file ends at exactly that size.
-            if (bytes.Length < 1 || bytes.Length > ModBridgeChunkMax || pending.written + bytes.Length > pending.mod.size)
-                return new { ok = false, error = "Taille de l'archive invalide." };
-            using (var output = new FileStream(pending.tempPath, FileMode.Open, FileAccess.Write, FileShare.None, 128 * 1024, true))
+            if (e.KeyCode == Keys.F11)
             {
-                output.Seek(offset, SeekOrigin.Begin);
-                await output.WriteAsync(bytes);
+                ToggleImmersiveMode();
+                e.Handled = true;
             }
-            // The counter only moves forward after a successful write, so a failed chunk can be
-            // resent with the same offset.
-            pending.written += bytes.Length;
-            return new { ok = true, written = pending.written };
-        }
-        catch (Exception ex) when (ex is FormatException or IOException or UnauthorizedAccessException) { return new { ok = false, error = "Impossible de sauvegarder ce segment." }; }
-    }
-    private object StageFinish(JsonElement req)
-    {
-        var id = ModField(req, "uploadId", 36);
-        // Finishing needs every declared byte. The pending entry stays in place on failure, so the
-        // upload can be resumed.
-        if (!pendingModFiles.TryGetValue(id, out var pending) || pending.written != pending.mod.size)
-            return new { ok = false, error = "Archive incomplète ; reprise nécessaire." };
-        try
-        {
-            // The move has no overwrite flag, so an existing staged file with the same id makes it
-            // throw and the catalog is left unchanged.
-            File.Move(pending.tempPath, StagePath(pending.mod));
-            var rows = ReadStageCatalog(); rows.Add(pending.mod); SaveStageCatalog(rows);
-            pendingModFiles.Remove(id);
-            return new { ok = true, item = pending.mod };
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return new { ok = false, error = "Impossible de finaliser l'archive." }; }
-    }
-    /// <summary>
-    /// The object goes through serialize and parse so that anonymous results and server replies are
-    /// read the same way. Clone keeps the element valid after the document is disposed.
-    /// </summary>
-    private static JsonElement AsJson(object? raw) { using var d = JsonDocument.Parse(JsonSerializer.Serialize(raw)); return d.RootElement.Clone(); }
-    private static bool Successful(JsonElement json) => json.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True;
-    private static string Failure(JsonElement json) => json.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString()! : "Service KC indisponible";
-    /// <summary>
-    /// A missing "data" gives a default element, and TryGetProperty on it throws rather than
-    /// returning false.
-    /// </summary>
-    private static JsonElement Payload(JsonElement json) => json.TryGetProperty("data", out var data) ? data : default;
-    private async Task<JsonElement> SendStagePreviewAsync(LocalModDraft item)
-    {
-        // An item without a preview counts as success, so callers can treat "nothing to send" like
-        // a sent preview.
-        if (item.previewExt.Length == 0) return AsJson(new { ok = true });
-        if (!Guid.TryParse(item.remoteDraftId, out _)) return AsJson(new { ok = false, error = "Identifiant du mod distant manquant." });
-        var path = StagePreviewPath(item);
-        if (!File.Exists(path) || new FileInfo(path).Length > ModPreviewMaxBytes) return AsJson(new { ok = false, error = "Aperçu local introuvable ou trop volumineux." });
-        var bytes = await File.ReadAllBytesAsync(path);
-        // The detected format must equal the stored extension, so a renamed or replaced file is
-        // refused.
-        if (DetectPreviewExt(bytes) != item.previewExt) return AsJson(new { ok = false, error = "Format de l'aperçu invalide." });
-        return AsJson(await OfficialModWriteAsync("/api/member/mods/admin/preview/" + item.remoteDraftId, "POST", null,
-            Convert.ToBase64String(bytes)));
-    }
-    private async Task<object> StagePublishAsync(JsonElement req)
-    {
-        var id = ModField(req, "modId", 36);
-        var rows = ReadStageCatalog();
-        var item = rows.FirstOrDefault(x => x.id == id);
-        if (item is null) return new { ok = false, error = "Brouillon absent du PC." };
-        // Refused only when both the content and, if there is one, the preview are already online.
-        if (item.status == "published" && (item.previewPublished || item.previewExt.Length == 0))
-            return new { ok = false, error = "Contenu déjà publié." };
-        // The local role flag is checked first. The server status is still asked, and its
-        // canPublish must be JSON true.
-        if (!roleVerified) return new { ok = false, error = "Connecte ton compte Discord KC pour publier." };
-        var status = AsJson(await OfficialGetAsync("/api/member/mods/admin/status"));
-        if (!Successful(status)) return new { ok = false, error = "Publication en attente : " + Failure(status) + ". Le mod reste sauvegardé sur ton PC." };
-        var gate = Payload(status);
-        if (!gate.TryGetProperty("canPublish", out var allowed) || allowed.ValueKind != JsonValueKind.True) return new { ok = false, error = "Ton rôle Admin KC n'est pas confirmé par le serveur Discord." };
-        // An item already marked published only reaches here when its preview is still pending.
-        // This branch sends just the preview and never publishes again.
-        if (item.status == "published")
-        {
-            var previewFirst = await SendStagePreviewAsync(item);
-            if (!Successful(previewFirst)) return new { ok = false, error = "Contenu publié, aperçu en attente : " + Failure(previewFirst) };
-            item.previewPublished = true;
-            SaveStageCatalog(rows);
-            return new { ok = true, message = "Aperçu publié pour les membres KC." };
-        }
-        JsonElement published;
-        if (item.source == "modsfire")
-        {
-            published = AsJson(await OfficialModWriteAsync("/api/member/mods/admin/link", "POST", new
+            else if (e.KeyCode == Keys.Escape && immersive)
             {
-                title = item.title, kind = item.kind, category = item.category, description = item.description, author = item.author,
-                version = item.version, license = item.license, url = item.url
-            }, null));
-            // The remote id is kept only if the server returns a parseable GUID. Without it,
-            // SendStagePreviewAsync refuses the preview.
-            if (Successful(published) && Payload(published).TryGetProperty("id", out var draftId) && Guid.TryParse(draftId.GetString(), out var parsedId))
-                item.remoteDraftId = parsedId.ToString("D");
+                ToggleImmersiveMode();
+                e.Handled = true;
+            }
+        };
+        BackColor = Color.FromArgb(15, 15, 17);
+
+        var toolbar = new FlowLayoutPanel
+        {
+            Dock = DockStyle.Top,
+            Height = 86,
+            BackColor = Color.FromArgb(24, 24, 27),
+            Padding = new Padding(12, 6, 10, 5),
+            WrapContents = true
+        };
+
+        var title = new Label
+        {
+            Text = "KC  |  RALDABEX.APPS",
+            AutoSize = true,
+            Font = new Font("Segoe UI", 12, FontStyle.Bold),
+            ForeColor = Color.DarkOrange,
+            Margin = new Padding(0, 7, 28, 0)
+        };
+
+        reload.Click += delegate { web.Reload(); };
+        discordLogin.Click += delegate { ShowAuthentication("discord"); };
+        associate.Click += delegate
+        {
+            if (!Companion.Launch(false)) message.Text = "Compagnon absent ou impossible a ouvrir : utilise DIAGNOSTIQUER-COMPAGNON.cmd";
+        };
+        localDashboard.Click += delegate { Companion.Dashboard(); };
+        hudInGame.Click += delegate { Companion.Hud(); };
+        localSessions.Click += delegate { if (roleVerified) ShowLocal("sessions"); };
+        localTelemetry.Click += delegate { if (roleVerified) ShowLocal("telemetry"); };
+        localLive.Click += delegate { if (roleVerified) ShowLocal("live"); };
+        portal.Click += delegate { ShowOfficial(""); };
+
+        localSessions.ForeColor = Color.DarkOrange;
+        localTelemetry.ForeColor = Color.DarkOrange;
+        localLive.ForeColor = Color.DarkOrange;
+        portal.ForeColor = Color.White;
+        reload.ForeColor = Color.White;
+        associate.ForeColor = Color.White;
+        localDashboard.ForeColor = Color.DarkOrange;
+        hudInGame.ForeColor = Color.DarkOrange;
+        message.Margin = new Padding(15, 10, 0, 0);
+
+        toolbar.Controls.Add(title);
+        toolbar.Controls.Add(reload);
+        toolbar.Controls.Add(associate);
+        toolbar.Controls.Add(localDashboard);
+        toolbar.Controls.Add(hudInGame);
+        toolbar.Controls.Add(localSessions);
+        toolbar.Controls.Add(localTelemetry);
+        toolbar.Controls.Add(localLive);
+        toolbar.Controls.Add(portal);
+        toolbar.Controls.Add(discordLogin);
+        toolbar.Controls.Add(message);
+        live.Margin = new Padding(20, 10, 0, 0);
+        toolbar.Controls.Add(live);
+        ApplyAccess(false);
+        accessTimer.Tick += async delegate { await VerifyRoleAsync(); };
+        accessTimer.Start();
+        kcPresenceTimer.Tick += async delegate { if (roleVerified) await UpdateKcPresenceAsync(false); };
+        kcPresenceTimer.Start();
+        liveTimer.Tick += async delegate
+        {
+            await UpdateLocalTelemetry();
+        };
+        liveTimer.Start();
+        updateTimer.Tick += async delegate { await PremiumCheckUpdateAsync(); };
+        updateTimer.Start();
+
+        Controls.Add(web);
+        web.Hide();
+        Controls.Add(local);
+        local.Hide();
+        Controls.Add(toolbar);
+        SetupPremiumShell(toolbar);
+        // Both Shown handlers run in order: immersive mode is applied before WebView2
+        // initialisation begins.
+        Shown += delegate { SetImmersiveMode(true); };
+        Shown += async delegate { await InitializeAsync(); };
+    }
+
+    private void ToggleImmersiveMode() => SetImmersiveMode(!immersive);
+
+    private void SetImmersiveMode(bool enabled)
+    {
+        if (enabled == immersive) return;
+        if (enabled)
+        {
+            // Windowed bounds are saved only from a normal, bordered window; saving while
+            // maximized or already borderless would restore the wrong size.
+            if (FormBorderStyle != FormBorderStyle.None && WindowState == FormWindowState.Normal)
+                windowedBounds = Bounds;
+            // Forced to Normal first because Bounds are ignored while the window is maximized.
+            WindowState = FormWindowState.Normal;
+            FormBorderStyle = FormBorderStyle.None;
+            Screen screen = Screen.FromControl(this);
+            Bounds = screen.Bounds;
+            immersive = true;
         }
         else
         {
-            var path = StagePath(item);
-            // The staged file must still exist and keep the size recorded at staging time before
-            // any upload starts.
-            if (!File.Exists(path) || new FileInfo(path).Length != item.size) return new { ok = false, error = "Archive locale introuvable ou modifiée." };
-            // A non-empty remoteDraftId means the archive already reached the server in an earlier
-            // attempt, so only the preview and publish steps are repeated.
-            if (item.remoteDraftId.Length == 0)
+            immersive = false;
+            WindowState = FormWindowState.Normal;
+            FormBorderStyle = FormBorderStyle.Sizable;
+            Bounds = windowedBounds;
+        }
+        if (premiumReady) SendPremiumEvent("window-mode", new { immersive });
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            updateTimer.Stop();
+            updateTimer.Dispose();
+            accessTimer.Stop();
+            accessTimer.Dispose();
+            kcPresenceTimer.Stop();
+            kcPresenceTimer.Dispose();
+            liveTimer.Stop();
+            liveTimer.Dispose();
+            accessClient.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+
+    private void ApplyAccess(bool granted)
+    {
+        roleVerified = granted;
+        // Dropping access also clears the identity and device flag so nothing from the previous
+        // grant is shown or reused.
+        if (!granted) { verifiedDiscordName = ""; deviceAuthenticated = false; }
+        // Once granted, the role is rechecked every 10 minutes; while locked out, every 45 seconds
+        // so access appears soon after validation.
+        accessTimer.Interval = granted ? 600_000 : 45_000;
+        localSessions.Enabled = granted;
+        localTelemetry.Enabled = granted;
+        localLive.Enabled = granted;
+        localDashboard.Enabled = granted;
+        hudInGame.Enabled = granted;
+        // Association must remain possible even before Discord validation: the paired PC
+        // application performs the KC role proof and is the only part allowed to write AC files.
+        associate.Enabled = true;
+        if (!granted)
+        {
+            local.Hide();
+            if (premiumReady && !portalRequested) ShowPremiumShell();
+        }
+        message.Text = granted
+            ? "RALDABEX " + Application.ProductVersion + " — rôle Membre confirmé côté Worker"
+            : "RALDABEX " + Application.ProductVersion + " — vérification du rôle requise";
+    }
+
+    private void TemporaryAccessFailure(string description)
+    {
+        // Inside the TransientGrace window after the last approval, a network or service failure
+        // keeps the granted state and only updates the message; past it, access is revoked.
+        if (roleVerified && DateTimeOffset.UtcNow - lastRoleApproved < TransientGrace)
+        {
+            message.Text = "KC : vérification momentanément indisponible — dernière validation conservée (1 h max). " + description;
+            return;
+        }
+        ApplyAccess(false);
+        authDiagnostic = "Service KC inaccessible : " + description;
+        message.Text = "KC : validation indisponible. " + description + " — utilise Connexion Discord si la session Windows a expiré.";
+    }
+
+    // Never forwards the device token to a browser or logs it. The response is only a capability/status.
+    private async Task<string> CheckPairedDeviceAsync()
+    {
+        try
+        {
+            string path = Path.Combine(Program.DataDirectory, "association.json");
+            if (!File.Exists(path)) return "KC_NO_PAIR";
+            var info = new FileInfo(path);
+            // Files outside 25..8192 bytes are rejected before being read or parsed, bounding the
+            // work done on a corrupt or foreign file.
+            if (info.Length < 25 || info.Length > 8192) return "KC_NO_PAIR";
+            string raw = await File.ReadAllTextAsync(path);
+            using JsonDocument data = JsonDocument.Parse(raw);
+            JsonElement root = data.RootElement;
+            if (!root.TryGetProperty("deviceToken", out JsonElement tokenElement)) return "KC_NO_PAIR";
+            string token = tokenElement.GetString() ?? "";
+            // The token must be exactly 43 URL-safe base64 characters; anything else is treated as
+            // no pairing and is never sent.
+            if (!Regex.IsMatch(token, "^[A-Za-z0-9_-]{43}$")) return "KC_NO_PAIR";
+            // The stored apiUrl must be https on the gateway host, otherwise the pairing is
+            // ignored; the request itself always goes to the fixed gateway URL.
+            if (!root.TryGetProperty("apiUrl", out JsonElement apiElement)
+                || !Uri.TryCreate(apiElement.GetString(), UriKind.Absolute, out Uri? api)
+                || api.Scheme != "https"
+                || !api.Host.Equals(new Uri("https://telemetry-gateway.example").Host, StringComparison.OrdinalIgnoreCase)) return "KC_NO_PAIR";
+            // An unparsable or past expiry counts as no pairing, so an expired token is never sent
+            // to the server.
+            if (!root.TryGetProperty("expiresAt", out JsonElement expires)
+                || !DateTimeOffset.TryParse(expires.GetString(), out DateTimeOffset expiry) || expiry <= DateTimeOffset.UtcNow) return "KC_NO_PAIR";
+            using var request = new HttpRequestMessage(HttpMethod.Get, "https://telemetry-gateway.example/api/device/access");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            using HttpResponseMessage response = await accessClient.SendAsync(request);
+            // 401 and 403 mean the server rejected the device, which leads to a hard revocation;
+            // other failures are reported as transient codes.
+            if (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.Unauthorized) return "KC_DEVICE_REVOKED";
+            if (!response.IsSuccessStatusCode) return "KC_DEVICE_HTTP_" + ((int)response.StatusCode).ToString();
+            using JsonDocument doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+            JsonElement ok = doc.RootElement;
+            // Every field must be present and exact: both flags literally true, the required role
+            // id matching, and a non-blank discordId; anything missing counts as revoked.
+            bool authorized = ok.TryGetProperty("authorized", out JsonElement a) && a.ValueKind == JsonValueKind.True
+                && ok.TryGetProperty("roleVerified", out JsonElement role) && role.ValueKind == JsonValueKind.True
+                && ok.TryGetProperty("requiredRoleId", out JsonElement requiredRole)
+                && requiredRole.GetString() == "1372915475327090710"
+                && ok.TryGetProperty("discordId", out JsonElement discord) && !string.IsNullOrWhiteSpace(discord.GetString());
+            if (authorized)
             {
-                var init = AsJson(await OfficialModWriteAsync("/api/member/mods/admin/upload/init", "POST", new
+                verifiedDiscordName = ReadVerifiedDiscordName(ok);
+                return "KC_AUTHORIZED_DEVICE";
+            }
+            return "KC_DEVICE_REVOKED";
+        }
+        catch (HttpRequestException) { return "KC_DEVICE_NETWORK"; }
+        catch (TaskCanceledException) { return "KC_DEVICE_TIMEOUT"; }
+        catch (IOException) { return "KC_DEVICE_UNAVAILABLE"; }
+        catch (JsonException) { return "KC_DEVICE_BAD_RESPONSE"; }
+        catch (UnauthorizedAccessException) { return "KC_DEVICE_UNAVAILABLE"; }
+        catch (InvalidOperationException) { return "KC_DEVICE_BAD_RESPONSE"; }
+    }
+
+    // The device payload is display-only. Role authorization still comes from /api/device/access.
+    internal static string ReadVerifiedDiscordName(JsonElement root)
+    {
+        if (!root.TryGetProperty("displayName", out JsonElement displayName)
+            || displayName.ValueKind != JsonValueKind.String) return "";
+        string value = (displayName.GetString() ?? "").Trim();
+        int length = value.Length;
+        bool hasControl = value.Any(char.IsControl);
+        // Names that are empty, longer than 64 characters or contain control characters are
+        // replaced with an empty string so they are never displayed.
+        return length > 0 && length <= 64 && !hasControl
+            ? value
+            : "";
+    }
+
+    private async Task VerifyRoleAsync()
+    {
+        // Three timers and NavigationCompleted all call this; the flag keeps only one check in
+        // flight, and a call that arrives meanwhile is dropped rather than queued.
+        if (roleCheckRunning) return;
+        roleCheckRunning = true;
+        int epoch = authEpoch;
+        try
+        {
+            KcMemberProof proof = web.CoreWebView2 is null
+                ? new KcMemberProof(false, false, "", "Profil WebView2 pas encore initialisé.")
+                : await KcSessionVerifier.CheckAsync(web.CoreWebView2.CookieManager);
+            // A role check that started before a later sign-in or sign-out (which moves authEpoch)
+            // must not apply its stale result, so the epoch is compared after every await.
+            if (epoch != authEpoch) return;
+            if (proof.Authorized)
+            {
+                verifiedDiscordName = proof.Name;
+                deviceAuthenticated = false;
+                bool wasGranted = roleVerified;
+                lastRoleApproved = DateTimeOffset.UtcNow;
+                ApplyAccess(true);
+                authDiagnostic = "Rôle Membre KC confirmé par le serveur";
+                message.Text = "Discord KC : rôle Membre confirmé";
+                // Presence update and companion launch run only on the transition from locked to
+                // granted, not on every periodic recheck.
+                if (!wasGranted) _ = UpdateKcPresenceAsync(false);
+                if (!wasGranted) Companion.Launch(true);
+                ShowPremiumShell();
+                SendPremiumEvent("status", PremiumStatus());
+                return;
+            }
+            if (proof.Denied)
+            {
+                // MinValue ensures a later transient failure cannot fall inside the grace window
+                // and revive access after an explicit denial.
+                lastRoleApproved = DateTimeOffset.MinValue;
+                ApplyAccess(false);
+                authDiagnostic = proof.Error;
+                message.Text = proof.Error;
+                SendPremiumEvent("status", PremiumStatus());
+                return;
+            }
+
+            // The paired PC is consulted only when the cookie check neither authorized nor
+            // explicitly denied, so a server-side denial is never overridden by a device token.
+            string status = await CheckPairedDeviceAsync();
+            // Re-checked because CheckPairedDeviceAsync awaits file and network I/O during which
+            // the epoch can change.
+            if (epoch != authEpoch) return;
+            if (status == "KC_AUTHORIZED_DEVICE")
+            {
+                deviceAuthenticated = true;
+                bool wasGranted = roleVerified;
+                lastRoleApproved = DateTimeOffset.UtcNow;
+                ApplyAccess(true);
+                authDiagnostic = "Rôle Membre KC confirmé via le PC associé";
+                message.Text = "Discord KC : rôle Membre confirmé via le PC associé";
+                if (!wasGranted) _ = UpdateKcPresenceAsync(false);
+                if (!wasGranted) Companion.Launch(true);
+                ShowPremiumShell();
+                SendPremiumEvent("status", PremiumStatus());
+                return;
+            }
+            if (status == "KC_DEVICE_REVOKED")
+            {
+                // Same reset as a denial: a revoked device must not benefit from the transient
+                // grace period.
+                lastRoleApproved = DateTimeOffset.MinValue;
+                ApplyAccess(false);
+                authDiagnostic = "Liaison PC expirée ou révoquée. Reconnecte Discord.";
+                message.Text = authDiagnostic;
+                SendPremiumEvent("status", PremiumStatus());
+            }
+            else
+            {
+                TemporaryAccessFailure(proof.Error);
+                SendPremiumEvent("status", PremiumStatus());
+            }
+        }
+        catch (Exception)
+        {
+            TemporaryAccessFailure("Service d'authentification KC indisponible.");
+        }
+        finally { roleCheckRunning = false; }
+    }
+
+    private async Task InstallLocalNavigationAsync()
+    {
+        try
+        {
+            if (web.CoreWebView2 is null || !IsPortalPage(web.Source?.ToString())) return;
+            await web.ExecuteScriptAsync(LocalNavigationScript);
+        }
+        catch { }
+    }
+
+    private async Task InitializeAsync()
+    {
+        try
+        {
+            CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, webProfile);
+            await web.EnsureCoreWebView2Async(environment);
+            web.CoreWebView2.Settings.AreDevToolsEnabled = false;
+            await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(LocalNavigationScript);
+            web.CoreWebView2.Settings.IsWebMessageEnabled = true;
+            web.CoreWebView2.WebMessageReceived += delegate(object? _, CoreWebView2WebMessageReceivedEventArgs e)
+            {
+                // Messages from any page other than the portal are ignored, so other sites cannot
+                // trigger local views or pairing.
+                if (!IsPortalPage(e.Source)) return;
+                try
                 {
-                    title = item.title, kind = item.kind, category = item.category, description = item.description, author = item.author,
-                    version = item.version, license = item.license, filename = item.filename, size = item.size
-                }, null));
-                if (!Successful(init)) return new { ok = false, error = "Envoi impossible : " + Failure(init) };
-                var initData = Payload(init);
-                if (!initData.TryGetProperty("id", out var initId) || !Guid.TryParse(initId.GetString(), out var draftId)) return new { ok = false, error = "Réponse du serveur invalide." };
-                var uploadId = draftId.ToString("D");
-                var parts = new List<object>();
-                var buffer = new byte[ModPreviewMaxBytes];
-                using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, true))
-                {
-                    // Each part is read in full before it is sent, so every part except the last
-                    // has exactly ModPreviewMaxBytes bytes. Part numbers start at 1 and rise by
-                    // one. The loop ends on the first read that returns nothing, so an exact
-                    // multiple of the part size never sends an empty part.
-                    for (var part = 1; ; part++)
+                    using JsonDocument data = JsonDocument.Parse(e.WebMessageAsJson);
+                    JsonElement root = data.RootElement;
+                    if (root.ValueKind != JsonValueKind.Object
+                        || !root.TryGetProperty("type", out JsonElement kind)) return;
+                    if (kind.GetString() == "kc-view")
                     {
-                        var read = 0;
-                        // FileStream.ReadAsync peut rendre moins que demandé pour des fichiers non mis en cache.
-                        while (read < ModPreviewMaxBytes)
-                        {
-                            var count = await input.ReadAsync(buffer.AsMemory(read, ModPreviewMaxBytes - read));
-                            if (count == 0) break;
-                            read += count;
-                        }
-                        // Zero bytes means end of file. A short but non-empty read is the final
-                        // part and is still uploaded.
-                        if (read == 0) break;
-                        var encodedPart = Convert.ToBase64String(buffer, 0, read);
-                        var uploaded = AsJson(await OfficialModWriteAsync("/api/member/mods/admin/upload/" + uploadId + "/part/" + part, "PUT", null, encodedPart));
-                        if (!Successful(uploaded)) return new { ok = false, error = "Transfert interrompu au segment " + part + " : " + Failure(uploaded) };
-                        var data = Payload(uploaded);
-                        if (!data.TryGetProperty("etag", out var etag) || etag.ValueKind != JsonValueKind.String) return new { ok = false, error = "Réponse R2 invalide." };
-                        // The etags are kept in part order, because the complete call below
-                        // receives the whole list at once.
-                        parts.Add(new { partNumber = part, etag = etag.GetString()! });
-                        // The percent comes from the stream position, not the part count. For
-                        // example, after 3 parts of 5,000,000 bytes in a 20,000,000-byte archive
-                        // it reports (int)(100.0 * 15,000,000 / 20,000,000) = 75.
-                        SendPremiumEvent("mods-stage-progress", new { id = item.id, percent = (int)(100.0 * input.Position / item.size) });
+                        if (!root.TryGetProperty("view", out JsonElement view)) return;
+                        string? requested = view.GetString();
+                        if (roleVerified && (requested == "sessions" || requested == "telemetry"))
+                            ShowLocal(requested == "telemetry" ? "live" : "sessions");
+                        return;
                     }
+                    if (kind.GetString() != "kc-pair" || !root.TryGetProperty("url", out JsonElement urlElement)) return;
+                    string? url = urlElement.GetString();
+                    // Only URLs accepted by IsPairUrl reach the companion; anything else in a
+                    // kc-pair message is dropped.
+                    if (!IsPairUrl(url)) return;
+                    message.Text = Companion.Pair(url)
+                        ? "Liaison envoyée au compagnon PC — vérifie sa confirmation"
+                        : "Compagnon indisponible — ouvre-le depuis la barre du haut";
                 }
-                var complete = AsJson(await OfficialModWriteAsync("/api/member/mods/admin/upload/" + uploadId + "/complete", "POST", new { parts }, null));
-                if (!Successful(complete)) return new { ok = false, error = "Finalisation R2 : " + Failure(complete) };
-                // remoteDraftId is only set and saved after complete succeeds. A failure before
-                // this point leaves it empty, so a retry starts a new init instead of resuming.
-                item.remoteDraftId = uploadId;
-                SaveStageCatalog(rows);
-            }
-            // For uploaded files the preview is sent before publish, so the published mod already
-            // has it. previewPublished is saved right away so a later retry does not resend it.
-            if (item.previewExt.Length > 0 && !item.previewPublished)
+                catch { message.Text = "Liaison PC non reçue — réessaie"; }
+            };
+            web.CoreWebView2.Settings.IsStatusBarEnabled = false;
+            web.CoreWebView2.Settings.IsPasswordAutosaveEnabled = false;
+            web.CoreWebView2.NewWindowRequested += delegate(object? _, CoreWebView2NewWindowRequestedEventArgs e)
             {
-                var previewEarly = await SendStagePreviewAsync(item);
-                if (!Successful(previewEarly)) return new { ok = false, error = "Archive prête ; aperçu en attente : " + Failure(previewEarly) };
-                item.previewPublished = true;
-                SaveStageCatalog(rows);
-            }
-            published = AsJson(await OfficialModWriteAsync("/api/member/mods/admin/publish", "POST", new { draftId = item.remoteDraftId, confirmation = "PUBLIER KC" }, null));
+                // Popups never open a separate window; they are routed through the same allow
+                // rules as in-place navigation.
+                e.Handled = true;
+                RouteNavigation(e.Uri, true);
+            };
+            web.CoreWebView2.NavigationStarting += delegate(object? _, CoreWebView2NavigationStartingEventArgs e)
+            {
+                if (premiumReady && portalRequested && IsPortalPage(e.Uri))
+                    BeginInvoke(new Action(ShowPremiumShell));
+                // Pairing links are cancelled in the browser and handed to the companion instead
+                // of being loaded.
+                if (IsPairUrl(e.Uri))
+                {
+                    e.Cancel = true;
+                    if (!Companion.Pair(e.Uri)) message.Text = "Compagnon indisponible — ouvre-le puis réessaie.";
+                }
+                else if (!IsWebAllowed(e.Uri))
+                {
+                    e.Cancel = true;
+                    RouteNavigation(e.Uri, true);
+                }
+            };
+            web.CoreWebView2.NavigationCompleted += async delegate(object? _, CoreWebView2NavigationCompletedEventArgs e)
+            {
+                message.Text = e.IsSuccess
+                    ? "Connecté au portail KC"
+                    : "Portail KC indisponible — accès verrouillé jusqu’à validation Discord";
+                // Every completed navigation triggers a role check, since signing in on the portal
+                // sets the cookies the verifier reads.
+                await VerifyRoleAsync();
+                if (premiumReady && portalRequested && IsPortalPage(web.Source?.ToString()))
+                {
+                    ShowPremiumShell();
+                    SendPremiumEvent("status", PremiumStatus());
+                }
+                if (e.IsSuccess && IsPortalPage(web.Source?.ToString()))
+                {
+                    try
+                    {
+                        await web.ExecuteScriptAsync(PairBridgeScript);
+                        // Local navigation is injected into the page only after the role is
+                        // confirmed.
+                        if (roleVerified) await InstallLocalNavigationAsync();
+                    }
+                    catch { }
+                }
+            };
+            // A blank page is loaded first; the role check then runs even though no portal page
+            // has loaded yet.
+            web.CoreWebView2.Navigate("about:blank");
+            _ = VerifyRoleAsync();
+            _ = PremiumCheckUpdateAsync();
         }
-        if (!Successful(published)) return new { ok = false, error = "Publication en attente : " + Failure(published) };
-        // The status is saved before the ModsFire preview is tried, so a preview failure leaves
-        // the item published with only the preview left to retry.
-        item.status = "published";
-        SaveStageCatalog(rows);
-        // Link items have no remote id until the link call returns one, so their preview can only
-        // be sent after publish.
-        if (item.source == "modsfire" && item.previewExt.Length > 0 && !item.previewPublished)
+        catch (Exception)
         {
-            var modsFirePreview = await SendStagePreviewAsync(item);
-            if (!Successful(modsFirePreview)) return new { ok = false, error = "Mod publié, aperçu en attente : " + Failure(modsFirePreview) + ". Réessaie depuis Mes contenus." };
-            item.previewPublished = true;
-            SaveStageCatalog(rows);
+            message.Text = "WebView2 Microsoft est nécessaire. Installe Microsoft Edge WebView2 Runtime puis relance RALDABEX.APPS.";
         }
-        return new { ok = true, message = "Contenu et aperçu publiés dans la banque KC." };
     }
-    private static string OfficialQuery(JsonElement message, string kind)
-    {
-        if (kind == "leaderboard")
-        {
-            var track = OfficialParameter(message, "track", 200);
-            var car = OfficialParameter(message, "car", 200);
-            // Both values are escaped. An empty result tells the caller no query can be built.
-            return track.Length == 0 || car.Length == 0 ? "" :
-                "/api/member/leaderboard?track=" + Uri.EscapeDataString(track) + "&car=" + Uri.EscapeDataString(car);
-        }
-        if (kind == "telemetry")
-        {
-            var resultId = OfficialParameter(message, "resultId", 128);
-            return resultId.Length == 0 ? "" :
-                "/api/member/telemetry?id=" + Uri.EscapeDataString(resultId);
-        }
-        return "";
-    }
-    private static string OfficialParameter(JsonElement root, string key, int limit)
-    {
-        if (!root.TryGetProperty(key, out var value) || value.ValueKind != JsonValueKind.String) return "";
-        var text = value.GetString() ?? "";
-        // Too long text or any control character gives an empty string, which OfficialQuery treats
-        // as a missing value.
-        return text.Length > limit || text.Any(char.IsControl) ? "" : text;
-    }
-    private static async Task<JsonElement> ReadOfficialJsonAsync(HttpResponseMessage response, int maxBytes)
-    {
-        // The declared length is checked first, then the real byte count while reading, since the
-        // header may be missing or wrong.
-        if (response.Content.Headers.ContentLength is { } expected && expected > maxBytes)
-            throw new JsonException("Réponse trop volumineuse");
-        using var stream = await response.Content.ReadAsStreamAsync();
-        using var memory = new MemoryStream();
-        var block = new byte[8192];
-        int read;
-        while ((read = await stream.ReadAsync(block)) > 0)
-        {
-            if (memory.Length + read > maxBytes) throw new JsonException("Réponse trop volumineuse");
-            memory.Write(block, 0, read);
-        }
-        memory.Position = 0;
-        using var json = await JsonDocument.ParseAsync(memory);
-        return json.RootElement.Clone();
-    }
-    /// <summary>
-    /// A server message is shown only if it has 1 to 250 characters and no control characters.
-    /// Otherwise the fallback is used.
-    /// </summary>
-    private static string OfficialError(JsonElement data, string fallback) =>
-        data.ValueKind == JsonValueKind.Object && data.TryGetProperty("error", out var value) && value.ValueKind == JsonValueKind.String
-        && value.GetString() is { Length: > 0 and <= 250 } text && !text.Any(char.IsControl) ? text : fallback;
 }
