@@ -150,13 +150,13 @@ namespace Raldabex.Desktop
         async Task<object> HandleModDownloadAsync(JsonElement input)
         {
             string modId=ModField(input,"modId",36); if(!System.Text.RegularExpressions.Regex.IsMatch(modId,@"^[0-9a-f-]{36}$",System.Text.RegularExpressions.RegexOptions.IgnoreCase))return new{ok=false,error="Mod inconnu"};
-            var web=await OfficialGetAsync("/api/member/mods/"+modId+"/download");
+            var reply=await OfficialGetAsync("/api/member/mods/"+modId+"/download");
             // OfficialGetAsync returns an anonymous object, so a serialise-then-parse round trip
             // makes it readable as JSON. The document is disposed at the end of the method, so the
             // elements taken from it are used only within it.
-            using var doc=JsonDocument.Parse(JsonSerializer.Serialize(web));JsonElement root=doc.RootElement;
+            using var doc=JsonDocument.Parse(JsonSerializer.Serialize(reply));JsonElement root=doc.RootElement;
             // Failures from the API call are passed back unchanged.
-            if(!root.TryGetProperty("ok",out var okEl)||!okEl.GetBoolean())return web;
+            if(!root.TryGetProperty("ok",out var okEl)||!okEl.GetBoolean())return reply;
             if(!root.TryGetProperty("data",out var data))return new{ok=false,error="Lien non disponible"};
             if(data.TryGetProperty("externalUrl",out var externalUrl)){string external=externalUrl.GetString()??"";if(!Uri.TryCreate(external,UriKind.Absolute,out var externalUri)||externalUri.Scheme!="https"||externalUri.Host!="modsfire.com"&&externalUri.Host!="www.modsfire.com"||externalUri.UserInfo.Length>0)return new{ok=false,error="Lien externe non autorisé"};try{Process.Start(new ProcessStartInfo(external){UseShellExecute=true});return new{ok=true};}catch{return new{ok=false,error="Impossible d'ouvrir le lien ModsFire"};}}
             if(!data.TryGetProperty("url",out var urlEl))return new{ok=false,error="URL de téléchargement absente"};

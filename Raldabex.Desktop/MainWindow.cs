@@ -219,8 +219,7 @@ internal sealed partial class MainWindow : Form
             // Files outside 25..8192 bytes are rejected before being read or parsed, bounding the
             // work done on a corrupt or foreign file.
             if (info.Length < 25 || info.Length > 8192) return "KC_NO_PAIR";
-            string raw = await File.ReadAllTextAsync(path);
-            using JsonDocument data = JsonDocument.Parse(raw);
+            using JsonDocument data = JsonDocument.Parse(await File.ReadAllTextAsync(path));
             JsonElement root = data.RootElement;
             if (!root.TryGetProperty("deviceToken", out JsonElement tokenElement)) return "KC_NO_PAIR";
             string token = tokenElement.GetString() ?? "";
@@ -243,19 +242,19 @@ internal sealed partial class MainWindow : Form
             // 401 and 403 mean the server rejected the device, which leads to a hard revocation;
             // other failures are reported as transient codes.
             if (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.Unauthorized) return "KC_DEVICE_REVOKED";
-            if (!response.IsSuccessStatusCode) return "KC_DEVICE_HTTP_" + ((int)response.StatusCode).ToString();
+            if (!response.IsSuccessStatusCode) return "KC_DEVICE_HTTP_" + (int)response.StatusCode;
             using JsonDocument doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-            JsonElement ok = doc.RootElement;
+            JsonElement answer = doc.RootElement;
             // Every field must be present and exact: both flags literally true, the required role
             // id matching, and a non-blank discordId; anything missing counts as revoked.
-            bool authorized = ok.TryGetProperty("authorized", out JsonElement a) && a.ValueKind == JsonValueKind.True
-                && ok.TryGetProperty("roleVerified", out JsonElement role) && role.ValueKind == JsonValueKind.True
-                && ok.TryGetProperty("requiredRoleId", out JsonElement requiredRole)
+            bool authorized = answer.TryGetProperty("authorized", out JsonElement a) && a.ValueKind == JsonValueKind.True
+                && answer.TryGetProperty("roleVerified", out JsonElement role) && role.ValueKind == JsonValueKind.True
+                && answer.TryGetProperty("requiredRoleId", out JsonElement requiredRole)
                 && requiredRole.GetString() == "1372915475327090710"
-                && ok.TryGetProperty("discordId", out JsonElement discord) && !string.IsNullOrWhiteSpace(discord.GetString());
+                && answer.TryGetProperty("discordId", out JsonElement discord) && !string.IsNullOrWhiteSpace(discord.GetString());
             if (authorized)
             {
-                verifiedDiscordName = ReadVerifiedDiscordName(ok);
+                verifiedDiscordName = ReadVerifiedDiscordName(answer);
                 return "KC_AUTHORIZED_DEVICE";
             }
             return "KC_DEVICE_REVOKED";
@@ -274,11 +273,9 @@ internal sealed partial class MainWindow : Form
         if (!root.TryGetProperty("displayName", out JsonElement displayName)
             || displayName.ValueKind != JsonValueKind.String) return "";
         string value = (displayName.GetString() ?? "").Trim();
-        int length = value.Length;
-        bool hasControl = value.Any(char.IsControl);
         // Names that are empty, longer than 64 characters or contain control characters are
         // replaced with an empty string so they are never displayed.
-        return length > 0 && length <= 64 && !hasControl
+        return value.Length is > 0 and <= 64 && !value.Any(char.IsControl)
             ? value
             : "";
     }

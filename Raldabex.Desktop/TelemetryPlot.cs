@@ -23,7 +23,7 @@ internal sealed class TelemetryPlot : Control
     {
         // Compares by reference, so passing the same list again does not repaint, even if it was
         // changed in place.
-        if ((object)points == data) return;
+        if (points == data) return;
         points = data;
         Invalidate();
     }

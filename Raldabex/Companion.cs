@@ -206,10 +206,10 @@ status.Text=AccessAllowed?"PC associé et rôle Membre KC confirmé. Dashboard l
    try{
     if(!AccessAllowed||pairing==null)return;
     // Read the history off the UI thread so live telemetry, tray and HUD remain fluid.
-    var session=await Task.Run(()=>recorder.History(500));
+    var history=await Task.Run(()=>recorder.History(500));
     // A session is re-sent whenever its sample count or end time changes. That pair serves as its
     // version marker, and each batch is limited to 20 sessions.
-    var pending=session.Where(x=>{string marker=x.SampleCount+":"+x.EndedAt.ToUnixTimeMilliseconds();return !mobileUploadedVersions.TryGetValue(x.Id,out var previous)||previous!=marker;}).Take(20).ToArray();
+    var pending=history.Where(x=>{string marker=x.SampleCount+":"+x.EndedAt.ToUnixTimeMilliseconds();return !mobileUploadedVersions.TryGetValue(x.Id,out var previous)||previous!=marker;}).Take(20).ToArray();
     if(pending.Length>0){
      var sessions=pending.Select(x=>new{id=x.Id,started=x.StartedAt.ToString("O"),ended=x.EndedAt.ToString("O"),track=x.Track,car=x.Car,kcServerId=x.KcServerId,kcServerName=x.KcServerName,distanceKm=x.DistanceKm,durationSeconds=x.DurationSeconds,samples=x.SampleCount,peakSpeedKmh=x.PeakSpeedKmh,peakRpm=x.PeakRpm,observedLaps=x.ObservedLaps,cleanObservedLaps=x.CleanObservedLaps,completedLaps=x.CompletedLaps,bestLapMs=x.BestLapMs,lastLapMs=x.LastLapMs,trackLimitExcursions=x.TrackLimitExcursions,damageEvents=x.DamageEvents,xp=x.LocalCareerXp,lapTimes=x.LapTimes.TakeLast(60).Select(l=>new{n=l.Number,ms=l.TimeMs,limits=l.TrackLimitExcursions,damages=l.DamageEvents}).ToArray()}).ToArray();
      using var request=new HttpRequestMessage(HttpMethod.Post,"https://telemetry-gateway.example/api/device/local-sessions");
@@ -221,10 +221,10 @@ status.Text=AccessAllowed?"PC associé et rôle Membre KC confirmé. Dashboard l
      // Markers are recorded only when the server confirms ok and a count equal to the number of
      // sessions sent. Any other answer leaves them pending for the next attempt.
      if(!answer.TryGetProperty("ok",out var ok)||ok.ValueKind!=JsonValueKind.True||!answer.TryGetProperty("count",out var saved)||saved.GetInt32()!=sessions.Length){syncNote="Historique Android : reponse incompletement confirmee";return;}
-     foreach(var saved_session in pending)mobileUploadedVersions[saved_session.Id]=saved_session.SampleCount+":"+saved_session.EndedAt.ToUnixTimeMilliseconds();
+     foreach(var savedSession in pending)mobileUploadedVersions[savedSession.Id]=savedSession.SampleCount+":"+savedSession.EndedAt.ToUnixTimeMilliseconds();
      syncNote="Historique personnel synchronise vers Android : "+mobileUploadedVersions.Count+" sessions";
     }
-    await SendPersonalGraphsAsync(session);
+    await SendPersonalGraphsAsync(history);
    }catch(HttpRequestException){syncNote="Historique Android : Cloudflare indisponible";}catch(TaskCanceledException){syncNote="Historique Android : delai depasse";}catch(JsonException){syncNote="Historique Android : reponse serveur illisible";}catch(ObjectDisposedException){}finally{historyBusy=false;}
  }
  string? GraphSyncStateFile()
@@ -389,7 +389,7 @@ status.Text=AccessAllowed?"PC associé et rôle Membre KC confirmé. Dashboard l
  // large counts cannot overflow int.
  if(matched.Count==0&&points.TryGetValue(Key(r.track.Split('|')[0],r.car),out var fallback))matched=fallback.Where(x=>DateTimeOffset.TryParse(x.timestamp,out var t)&&t.ToUnixTimeMilliseconds()>=r.started&&t.ToUnixTimeMilliseconds()<=r.ended).ToList();if(matched.Count==0)continue;if(matched.Count>3600){matched=Enumerable.Range(0,3600).Select(i=>matched[(int)((long)i*(matched.Count-1)/3599)]).ToList();}
  // A 429 answer stops the whole pass, and the remaining results wait for the next poll.
- using var upload=new HttpRequestMessage(HttpMethod.Post,"https://telemetry-gateway.example/api/device/telemetry");upload.Content=JsonContent.Create(new{resultId=r.id,points=matched});upload.Headers.Authorization=new AuthenticationHeaderValue("Bearer",pairing.deviceToken);using var response2=await http.SendAsync(upload);if(response2.IsSuccessStatusCode){uploaded.Add(r.id);syncNote="Resultat confirme : telemetrie privee envoyee a KC.";}else if(response2.StatusCode==HttpStatusCode.TooManyRequests)return;}}catch(HttpRequestException){syncNote="Serveur KC indisponible : mesures locales conservees.";}}
+ using var upload=new HttpRequestMessage(HttpMethod.Post,"https://telemetry-gateway.example/api/device/telemetry");upload.Content=JsonContent.Create(new{resultId=r.id,points=matched});upload.Headers.Authorization=new AuthenticationHeaderValue("Bearer",pairing.deviceToken);using var uploadResponse=await http.SendAsync(upload);if(uploadResponse.IsSuccessStatusCode){uploaded.Add(r.id);syncNote="Resultat confirme : telemetrie privee envoyee a KC.";}else if(uploadResponse.StatusCode==HttpStatusCode.TooManyRequests)return;}}catch(HttpRequestException){syncNote="Serveur KC indisponible : mesures locales conservees.";}}
  /// <summary>
  /// The recorder is flushed before the pipe listener and the HTTP client are torn down.
  /// </summary>

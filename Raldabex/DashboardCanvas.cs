@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace Raldabex;
 
 internal sealed class DashboardCanvas : Control {
- internal AcFrame? Frame; internal bool Compact; internal int DashboardMode; // 0 Modèles,1 Endurance,2 Minimal
+ internal AcFrame? Frame; internal bool Compact; internal int DashboardMode; // 0 GT3,1 Endurance,2 Minimal
  internal int MaxRpm = 10000; internal string OfflineReason = "En attente d'une session Assetto Corsa";
  internal DashboardCanvas(){ DoubleBuffered=true; ResizeRedraw=true; BackColor=Color.FromArgb(7,10,16); ForeColor=White;}
  static readonly Color Orange=Color.FromArgb(255,125,10), White=Color.FromArgb(246,249,253), Dim=Color.FromArgb(146,163,180);

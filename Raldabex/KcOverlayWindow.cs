@@ -96,8 +96,6 @@ internal sealed class KcOverlayWindow : Form
         string[] knownIds = { "dial", "vehicle", "quick", "speed", "gear", "rpm", "pedals", "session", "fuel", "steer", "throttle", "brake" };
         foreach (var id in knownIds)
         {
-            // The loop variable is copied so each handler looks up its own widget id.
-            var key = id;
             var option = new ToolStripMenuItem("Afficher : " + LabelFor(id))
             {
                 Checked = items.FirstOrDefault(i => i.Id == id)?.Visible ?? false,
@@ -105,7 +103,7 @@ internal sealed class KcOverlayWindow : Form
             };
             option.CheckedChanged += (_, _) =>
             {
-                var target = items.FirstOrDefault(t => t.Id == key);
+                var target = items.FirstOrDefault(t => t.Id == id);
                 if (target is null) return;
                 target.Visible = option.Checked;
                 SaveLayout();
